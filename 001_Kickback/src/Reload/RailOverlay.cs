@@ -137,8 +137,8 @@ namespace Kickback.Reload
                         Vector3 up = want * Vector3.up;
                         // For example, Mouth 0.05 and Range 0.1 put the ticks 5 cm and 15 cm from
                         // the seat, against the wanted up axis.
-                        Tick(Color.white, seat - up * f.Mouth, mount);
-                        Tick(new Color(0.6f, 0.6f, 0.6f), seat - up * (f.Mouth + f.Range), mount);
+                        Tick(Color.white, seat - up * (float)f.Mouth, mount);
+                        Tick(new Color(0.6f, 0.6f, 0.6f), seat - up * (float)(f.Mouth + f.Range), mount);
                     }
                     locking = GuidedInsert.IsGuided(heldMag);
                 }
