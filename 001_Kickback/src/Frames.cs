@@ -12,7 +12,7 @@ namespace Kickback
         /// ToUnity is the inverse of ToCore: Unity right (1,0,0) becomes (0,0,-1) in the core frame
         /// and maps back.
         /// </summary>
-        public static Vector3 ToUnity(Vec3 s) => new Vector3(-s.Z, s.Y, s.X);
+        public static Vector3 ToUnity(Vec3 s) => new Vector3((float)-s.Z, (float)s.Y, (float)s.X);
 
         public static Quaternion RotationToUnity(Vec3 rotationVector)
         {

@@ -81,7 +81,7 @@ namespace Kickback
             I(gun.MuzzleDevices != null ? gun.MuzzleDevices.Count : 0);
             B(gun.HasActiveShoulderStock);
             B(r.Known); S(r.Known ? r.Type.ToString() : ""); S(r.Known ? r.Class.ToString() : "");
-            F(r.ProjectileMass); F(r.MuzzleVelocity); I(r.NumProjectiles); F(r.BarrelLength); F(r.ChamberVelMult); F(r.VelMult);
+            F((float)r.ProjectileMass); F((float)r.MuzzleVelocity); I(r.NumProjectiles); F(r.BarrelLength); F(r.ChamberVelMult); F(r.VelMult);
             F(before.X); F(before.Y); F(before.Z); F(before.LinearZ); F(after.X); F(after.Y); F(after.Z); F(after.LinearZ);
             F(gun.ObjectWrapper != null ? gun.ObjectWrapper.Mass : -1f);
 
