@@ -44,7 +44,7 @@ namespace Kickback
                     Vibrate(support, dur, freq, amp * SupportShare);
                 }
                 // The firing impulse kicks the head too, but only when the gun is shouldered.
-                if (impact.Kind == RecoilSim.ImpactKind.Excitation && shouldered && Settings.HeadKickScale > 0f)
+                if (impact.Kind == RecoilSim.ImpactKind.Shot && shouldered && Settings.HeadKickScale > 0f)
                     HeadKick(Mathf.Min(1.5f, 0.08f * (float)impact.Impulse) * Settings.HeadKickScale);
             }
         }
@@ -62,7 +62,7 @@ namespace Kickback
             float k = (float)i.Impulse;
             switch (i.Kind)
             {
-                case RecoilSim.ImpactKind.Excitation:
+                case RecoilSim.ImpactKind.Shot:
                     // Example for k = 10: amplitude 0.85 and duration 0.045 s. Amplitude saturates
                     // near k = 12.3, and duration hits its 0.06 s cap at k = 17.5. Frequency rises
                     // from 120 to 240 Hz as peak pressure goes from 0 to 4e8, and stays at 240 Hz
@@ -71,7 +71,7 @@ namespace Kickback
                     freq = 120f + 120f * Mathf.Clamp01((float)(i.PeakPressure / 4e8));
                     dur = Mathf.Min(0.06f, 0.025f + 0.002f * k);
                     break;
-                case RecoilSim.ImpactKind.Emergence:
+                case RecoilSim.ImpactKind.RearStop:
                     amp = Mathf.Clamp01(0.15f + 0.3f * k);
                     freq = 260f;
                     dur = 0.015f;

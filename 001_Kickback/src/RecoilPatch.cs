@@ -13,6 +13,8 @@ namespace Kickback
     [HarmonyLib.HarmonyPatch(typeof(FVRFireArm), "Recoil")]
     internal static class RecoilPatch
     {
+        private struct ShotState { public RecoilState Before; public bool Kickback; }
+
         /// <summary>
         /// Harmony hands the same __state to Postfix, carrying the before-snapshot and whether the
         /// physics took the shot.
