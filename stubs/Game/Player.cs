@@ -133,8 +133,10 @@ namespace FistVR
     /// The player's locomotion. In TwinStick mode the move hand's stick walks the body along the
     /// head's facing, gravity pulls it down to the ground under the head, and it stands on what is
     /// found there. In Teleport mode, letting go of the move hand's touchpad teleports along the
-    /// hand's arc; with the stick off centre the player also turns to face that way.
+    /// hand's arc; with the stick off centre the player also turns to face that way. It moves the
+    /// player before other scripts' Update, which read this frame's move (m_smoothLocoVelocity).
     /// </summary>
+    [DefaultExecutionOrder(-100)]
     public class FVRMovementManager : MonoBehaviour
     {
         public enum MovementMode

@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's physics (UnityEngine.Rigidbody, Collider and its shapes,
 // Physics, RaycastHit, LayerMask): bodies are integrated by the fixed step (gravity, the default
-// angular drag, velocity and angular velocity about the centre of mass; no contacts are solved), and the scene
-// queries are answered from the enabled colliders' world bounds.
+// angular drag, velocity and angular velocity about the centre of mass; no contacts are solved), trigger
+// overlaps begun in a step send OnTriggerEnter, and the scene queries are answered from the enabled
+// colliders' world bounds.
 using System;
 using System.Collections.Generic;
 
@@ -240,11 +241,38 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        /// <summary>Steps every body on an active object.</summary>
+        /// <summary>Steps every body on an active object, then sends the trigger messages.</summary>
         internal static void Step(float dt)
         {
             foreach (Rigidbody rb in EngineHost.ActiveComponents<Rigidbody>())
                 rb.Step(dt, gravity);
+            Triggers();
+        }
+
+        /// <summary>The pairs of colliders that overlapped at the end of the last step.</summary>
+        static HashSet<(Collider, Collider)> s_Overlaps = new HashSet<(Collider, Collider)>();
+
+        /// <summary>
+        /// OnTriggerEnter, on both sides, for each pair of enabled colliders whose bounds have begun to
+        /// overlap: one of them a trigger, and not both still or on the same body.
+        /// </summary>
+        static void Triggers()
+        {
+            List<Collider> all = EngineHost.ActiveComponents<Collider>().FindAll(c => c.enabled);
+            var now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < all.Count; i++)
+                for (int j = i + 1; j < all.Count; j++)
+                {
+                    Collider a = all[i], b = all[j];
+                    Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
+                    if ((!a.isTrigger && !b.isTrigger) || ra == rb || !a.bounds.Intersects(b.bounds)) continue;
+                    var pair = (a, b);
+                    now.Add(pair);
+                    if (s_Overlaps.Contains(pair)) continue;
+                    EngineHost.SendTrigger(a, b);
+                    EngineHost.SendTrigger(b, a);
+                }
+            s_Overlaps = now;
         }
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)

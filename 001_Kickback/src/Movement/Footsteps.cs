@@ -295,10 +295,10 @@ namespace Kickback.Movement
             switch (step)
             {
                 case Gait.Step.Left:
-                    across = FootSpread;
+                    across = -FootSpread;
                     break;
                 case Gait.Step.Right:
-                    across = -FootSpread;
+                    across = FootSpread;
                     break;
                 default:
                     across = 0f;
