@@ -37,14 +37,5 @@ namespace UnityEngine
             Array.Copy(data, 0, m_Data, at, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels;
-            int n = Math.Min(data.Length, m_Data.Length - at);
-            if (n <= 0) return false;
-            Array.Copy(m_Data, at, data, 0, n);
-            return true;
-        }
     }
 }

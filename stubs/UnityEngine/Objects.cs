@@ -321,12 +321,6 @@ namespace UnityEngine
             set => m_LocalRotation = Quaternion.Normalize(value);
         }
 
-        public Vector3 localScale
-        {
-            get => m_LocalScale;
-            set => m_LocalScale = value;
-        }
-
         public Vector3 localEulerAngles
         {
             get => m_LocalRotation.eulerAngles;

@@ -161,8 +161,6 @@ namespace UnityEngine
         public Shader shader { get; }
 
         public void SetInt(string name, int value) => m_Ints[name] = value;
-
-        public int GetInt(string name) => m_Ints.TryGetValue(name, out int v) ? v : 0;
     }
 
     /// <summary>A font and the material its glyphs are drawn with.</summary>
