@@ -23,6 +23,10 @@ namespace Kickback.Example
         public static FVRViveHand LeftHand { get; private set; }
         public static FVRViveHand RightHand { get; private set; }
 
+        /// <summary>Where the scene has the hands in the tracking space: the left low by the side, the right out in front of the shoulder.</summary>
+        public static readonly Vector3 LeftHandHome = new Vector3(-0.2f, 1.1f, 0.2f);
+        public static readonly Vector3 RightHandHome = new Vector3(0.15f, 1.4f, 0.55f);
+
         /// <summary>The game's 9x19 round prefab (inactive, as a prefab is), made on first use.</summary>
         private static FVRFireArmRound _round9x19;
 
@@ -63,8 +67,8 @@ namespace Kickback.Example
             Body.Torso = Child(Body.transform, "Torso", Vector3.zero);
 
             Movement = new GameObject("MovementManager").AddComponent<FVRMovementManager>();
-            LeftHand = Hand("Controller (left)", false, new Vector3(-0.2f, 1.1f, 0.2f));
-            RightHand = Hand("Controller (right)", true, new Vector3(0.15f, 1.4f, 0.55f));
+            LeftHand = Hand("Controller (left)", false, LeftHandHome);
+            RightHand = Hand("Controller (right)", true, RightHandHome);
             LeftHand.OtherHand = RightHand;
             RightHand.OtherHand = LeftHand;
             Movement.Hands = new[] { LeftHand, RightHand };
@@ -152,7 +156,6 @@ namespace Kickback.Example
         /// <summary>Runs n frames at 90 Hz (the fixed step is 0.02 s).</summary>
         public static void Frames(int n)
         {
-            Time.fixedDeltaTime = FixedStep;
             for (int i = 0; i < n; i++) EngineHost.Frame(FrameTime);
         }
 
@@ -169,7 +172,8 @@ namespace Kickback.Example
             EngineHost.Quit();
         }
 
-        private static Transform Child(Transform parent, string name, Vector3 localPosition)
+        /// <summary>A new object under the parent at a local position.</summary>
+        public static Transform Child(Transform parent, string name, Vector3 localPosition)
         {
             Transform t = new GameObject(name).transform;
             t.SetParent(parent, false);

@@ -51,23 +51,15 @@ namespace Kickback.Tests.Jobs
             return b.Text;
         }
 
-        /// <summary>Presses a button of the movement section until its label starts as wanted.</summary>
-        public static void ClickTo(string label, string want)
-        {
-            Sodalite.Api.WristMenuButton b = PluginFixture.Button("Movement", label);
-            for (int i = 0; i < 20 && !b.Text.StartsWith(want); i++)
-            {
-                b.Click();
-                Host.Frames(1);
-            }
-        }
+        /// <summary>Presses a button of the movement section round until its label starts with the given text.</summary>
+        public static void Set(string label) => PluginFixture.Set("Movement", label);
 
         /// <summary>Crouch off for a frame (the rig goes back to vanilla), then back to toggle.</summary>
         public static void RigBackToVanilla()
         {
-            ClickTo("Crouch", "Crouch: OFF");
+            Set("Crouch: OFF");
             Host.Frames(1);
-            ClickTo("Crouch", "Crouch: click");
+            Set("Crouch: click");
         }
 
         /// <summary>No test may stop the movement module.</summary>

@@ -102,15 +102,15 @@ namespace Kickback.Tests.Jobs
                 StopAt(start);
 
                 // Both off: the game's own speed from the first frame, load or not.
-                ClickTo("Inertia", "Inertia: OFF");
-                ClickTo("Weight", "Weight: OFF");
+                Set("Inertia: OFF");
+                Set("Weight: OFF");
                 Stick(1f, 0);
                 Assert.Equal(2f, Speed(), 3);
             }
             finally
             {
-                ClickTo("Inertia", "Inertia: 100%");
-                ClickTo("Weight", "Weight: 100%");
+                Set("Inertia: 100%");
+                Set("Weight: 100%");
                 crate.ForceBreakInteraction();
                 UnityEngine.Object.Destroy(crate.gameObject);
                 StopAt(start);
@@ -189,9 +189,7 @@ namespace Kickback.Tests.Jobs
         public void SeatedMeasuresRaisesToStandingEyesUnderNoCeilingAndRefusesAStandingReading()
         {
             Transform head = Host.Body.Head;
-            Transform neck = new GameObject("Neck").transform;
-            neck.SetParent(head, false);
-            neck.localPosition = new Vector3(0f, -0.1f, 0f);
+            Transform neck = Host.Child(head, "Neck", new Vector3(0f, -0.1f, 0f));
             Host.Body.NeckJointTransform = neck;
             BoxCollider ceiling = new GameObject("Ceiling").AddComponent<BoxCollider>();
             ceiling.center = new Vector3(0f, 1.6f, 0f);
@@ -224,7 +222,7 @@ namespace Kickback.Tests.Jobs
             {
                 if (ceiling != null) UnityEngine.Object.Destroy(ceiling.gameObject);
                 head.localPosition = new Vector3(0f, 1.65f, 0f);
-                ClickTo("Seated", "Seated: OFF");
+                Set("Seated: OFF");
                 Host.Plugin.Config.Bind("Movement", "SeatedEyeHeight", 0f, "").Value = 0f;
                 Host.Frames(60);
                 RigBackToVanilla();
@@ -289,7 +287,7 @@ namespace Kickback.Tests.Jobs
             }
             finally
             {
-                ClickTo("Sosigs hear", "Sosigs hear footsteps: ON");
+                Set("Sosigs hear footsteps: ON");
                 StopAt(start);
                 UnityEngine.Object.Destroy(wood);
                 UnityEngine.Object.Destroy(sound);
@@ -316,7 +314,7 @@ namespace Kickback.Tests.Jobs
             }
             finally
             {
-                ClickTo("Move log", "Move log: OFF");
+                Set("Move log: OFF");
             }
             string file = new DirectoryInfo(Path.Combine(_p.Folder, "H3VRPlus")).GetFiles("move_*.csv")
                 .OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
@@ -358,7 +356,7 @@ namespace Kickback.Tests.Jobs
             }
             finally
             {
-                ClickTo(label, labels[labels.Length - 1]);
+                Set(labels[labels.Length - 1]);
             }
         }
 

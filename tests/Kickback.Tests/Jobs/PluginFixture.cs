@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Kickback.Example;
 using Sodalite.Api;
+using UnityEngine;
 using Xunit;
 
 namespace Kickback.Tests.Jobs
@@ -32,9 +34,28 @@ namespace Kickback.Tests.Jobs
 
         public string ConfigText => File.ReadAllText(Path.Combine(Folder, "config", "bravivel.h3vrplus.cfg"));
 
-        /// <summary>The wrist-menu button of the section ending in the given name whose label starts so.</summary>
+        /// <summary>The wrist-menu button of the section ending in the given name whose label starts so, or null.</summary>
         public static WristMenuButton Button(string section, string label) =>
-            WristMenuAPI.Sections.First(s => s.Name.EndsWith(section)).Buttons.First(b => b.Text.StartsWith(label));
+            WristMenuAPI.Sections.First(s => s.Name.EndsWith(section)).Buttons.FirstOrDefault(b => b.Text.StartsWith(label));
+
+        /// <summary>
+        /// Clicks a button of the section round, a frame after each click (some labels follow on
+        /// it), until its label starts with the given text (its part up to the colon picks the button).
+        /// </summary>
+        public static void Set(string section, string label)
+        {
+            WristMenuButton b = Button(section, label.Substring(0, label.IndexOf(':') + 1));
+            for (int i = 0; i < 20 && !b.Text.StartsWith(label); i++)
+            {
+                b.Click();
+                Host.Frames(1);
+            }
+            Assert.StartsWith(label, b.Text);
+        }
+
+        /// <summary>The one object of a plug-in class (full name), kept in the class's private static _instance.</summary>
+        public static Component Instance(string type) =>
+            (Component)typeof(Plugin).Assembly.GetType(type).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
 
     [CollectionDefinition("Plugin")]

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using FistVR;
 using Kickback.Example;
-using Sodalite.Api;
 using UnityEngine;
 using Valve.VR;
 using Xunit;
@@ -12,13 +11,8 @@ namespace Kickback.Tests.Jobs
     /// <summary>Scene steps the recoil job tests share: settings, a measured shot, supports, putting the player back.</summary>
     internal static class RecoilScene
     {
-        /// <summary>Clicks the Recoil section's button round until its label starts with the given text (its part up to the colon picks the button).</summary>
-        public static void Set(string label)
-        {
-            WristMenuButton b = PluginFixture.Button("Recoil", label.Substring(0, label.IndexOf(':') + 1));
-            for (int i = 0; i < 10 && !b.Text.StartsWith(label); i++) b.Click();
-            Assert.StartsWith(label, b.Text);
-        }
+        /// <summary>Clicks the Recoil section's button round until its label starts with the given text.</summary>
+        public static void Set(string label) => PluginFixture.Set("Recoil", label);
 
         /// <summary>
         /// Chambers a round, fires, and gives the muzzle's largest turn away from its aim in the
@@ -56,12 +50,7 @@ namespace Kickback.Tests.Jobs
         /// <summary>A stock at the gun's back end, 0.45 m behind it: with the pistol in the right hand it is at the shoulder.</summary>
         public static void Stock(FVRFireArm gun, bool active)
         {
-            if (gun.StockPos == null)
-            {
-                gun.StockPos = new GameObject("Stock").transform;
-                gun.StockPos.SetParent(gun.transform, false);
-                gun.StockPos.localPosition = new Vector3(0f, 0f, -0.45f);
-            }
+            if (gun.StockPos == null) gun.StockPos = Host.Child(gun.transform, "Stock", new Vector3(0f, 0f, -0.45f));
             gun.HasActiveShoulderStock = active;
         }
 
@@ -74,8 +63,8 @@ namespace Kickback.Tests.Jobs
                 if (gun.m_hand != null) gun.EndInteraction(gun.m_hand);
                 Object.Destroy(gun.gameObject);
             }
-            Host.LeftHand.transform.localPosition = new Vector3(-0.2f, 1.1f, 0.2f);
-            Host.RightHand.transform.localPosition = new Vector3(0.15f, 1.4f, 0.55f);
+            Host.LeftHand.transform.localPosition = Host.LeftHandHome;
+            Host.RightHand.transform.localPosition = Host.RightHandHome;
             Host.LeftHand.transform.localRotation = Host.RightHand.transform.localRotation = Host.Body.Head.localRotation = Quaternion.identity;
             Host.Frames(2);
         }

@@ -113,14 +113,13 @@ namespace Kickback.Tests.Jobs
                 Assert.True(gun.IsTwoHandStabilized());
                 float cup = Kick(gun);
 
-                FVRAlternateGrip grip = new GameObject("Foregrip").AddComponent<FVRAlternateGrip>();
-                grip.transform.SetParent(gun.transform, false);
+                FVRAlternateGrip grip = Host.Child(gun.transform, "Foregrip", Vector3.zero).gameObject.AddComponent<FVRAlternateGrip>();
                 grip.PrimaryObject = gun;
                 // The left hand, still under the front, takes the foregrip.
                 grip.BeginInteraction(Host.LeftHand);
                 float grab = Kick(gun);
                 grip.EndInteraction(Host.LeftHand);
-                Host.LeftHand.transform.localPosition = new Vector3(-0.2f, 1.1f, 0.2f);
+                Host.LeftHand.transform.localPosition = Host.LeftHandHome;
 
                 Stock(gun, true);
                 Host.Frames(5);
@@ -128,9 +127,7 @@ namespace Kickback.Tests.Jobs
                 float shoulder = Kick(gun);
                 Stock(gun, false);
 
-                gun.Bipod = new GameObject("Bipod").AddComponent<FVRFireArmBipod>();
-                gun.Bipod.transform.SetParent(gun.transform, false);
-                gun.Bipod.transform.localPosition = new Vector3(0f, -0.05f, 0.12f);
+                gun.Bipod = Host.Child(gun.transform, "Bipod", new Vector3(0f, -0.05f, 0.12f)).gameObject.AddComponent<FVRFireArmBipod>();
                 gun.Bipod.IsBipodActive = true;
                 Host.Frames(5);
                 float bipod = Kick(gun);

@@ -9,22 +9,18 @@ namespace Kickback.Tests.Jobs
     /// <summary>
     /// The reload tests' scene: guns held in the right hand (grip at the origin, +Z to the muzzle)
     /// with the parts a reload goes into, and what the left hand brings to them. What a test builds
-    /// is destroyed after it and the hands go back where they were. Names carry a running number,
-    /// as the plug-in keeps what it measures under an object's name.
+    /// is destroyed after it and the hands go back where the scene has them. Names carry a running
+    /// number, as the plug-in keeps what it measures under an object's name.
     /// </summary>
     public abstract class ReloadScene : IDisposable
     {
         protected readonly PluginFixture P;
         private readonly List<Component> _built = new List<Component>();
-        private readonly Vector3[] _handPos;
-        private readonly Quaternion[] _handRot;
         private static int _count;
 
         protected ReloadScene(PluginFixture p)
         {
             P = p;
-            _handPos = new[] { Host.LeftHand.transform.localPosition, Host.RightHand.transform.localPosition };
-            _handRot = new[] { Host.LeftHand.transform.localRotation, Host.RightHand.transform.localRotation };
         }
 
         public void Dispose()
@@ -35,19 +31,7 @@ namespace Kickback.Tests.Jobs
                 if (c is FVRInteractiveObject o) o.ForceBreakInteraction();
                 UnityEngine.Object.Destroy(c.gameObject);
             }
-            Host.LeftHand.transform.localPosition = _handPos[0];
-            Host.LeftHand.transform.localRotation = _handRot[0];
-            Host.RightHand.transform.localPosition = _handPos[1];
-            Host.RightHand.transform.localRotation = _handRot[1];
-            Host.Frames(2);
-        }
-
-        protected static Transform Part(Transform parent, string name, Vector3 local)
-        {
-            Transform t = new GameObject(name).transform;
-            t.SetParent(parent, false);
-            t.localPosition = local;
-            return t;
+            RecoilScene.Clear(null);
         }
 
         /// <summary>An object with a body and a box, at the pose of the hand.</summary>
@@ -71,8 +55,8 @@ namespace Kickback.Tests.Jobs
             T gun = Body<T>(name, Host.RightHand, new Vector3(0f, 0.02f, 0.15f), new Vector3(0.04f, 0.06f, 0.6f));
             gun.RoundType = round;
             gun.RecoilProfile = new FVRFireArmRecoilProfile();
-            gun.MuzzlePos = Part(gun.transform, "Muzzle", new Vector3(0f, 0.02f, 0.45f));
-            gun.RecoilingPoseHolder = Part(gun.transform, "RecoilingPoseHolder", Vector3.zero);
+            gun.MuzzlePos = Host.Child(gun.transform, "Muzzle", new Vector3(0f, 0.02f, 0.45f));
+            gun.RecoilingPoseHolder = Host.Child(gun.transform, "RecoilingPoseHolder", Vector3.zero);
             return gun;
         }
 
@@ -100,16 +84,16 @@ namespace Kickback.Tests.Jobs
         {
             ClosedBoltWeapon gun = Gun<ClosedBoltWeapon>("Rifle", FireArmRoundType.a762_39_Soviet);
             gun.MagazineType = FireArmMagazineType.mRifle;
-            gun.MagazineMountPos = Part(gun.transform, "MagMount", new Vector3(0f, -0.03f, 0.12f));
-            gun.MagazineEjectPos = Part(gun.transform, "MagEject", new Vector3(0f, -0.12f, 0.15f));
-            Transform well = Part(gun.transform, "MagWell", new Vector3(0f, -0.05f, 0.12f));
+            gun.MagazineMountPos = Host.Child(gun.transform, "MagMount", new Vector3(0f, -0.03f, 0.12f));
+            gun.MagazineEjectPos = Host.Child(gun.transform, "MagEject", new Vector3(0f, -0.12f, 0.15f));
+            Transform well = Host.Child(gun.transform, "MagWell", new Vector3(0f, -0.05f, 0.12f));
             BoxCollider trigger = well.gameObject.AddComponent<BoxCollider>();
             trigger.isTrigger = true;
             trigger.size = new Vector3(0.03f, 0.04f, 0.06f);
             well.gameObject.AddComponent<FVRFireArmReloadTriggerWell>().FireArm = gun;
             if (paddle)
             {
-                Transform latch = Part(gun.transform, "Paddle", new Vector3(0f, -0.05f, 0.08f));
+                Transform latch = Host.Child(gun.transform, "Paddle", new Vector3(0f, -0.05f, 0.08f));
                 latch.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.02f, 0.015f, 0.01f);
                 latch.gameObject.AddComponent<PhysicalMagazineReleaseLatch>().FireArm = gun;
             }
@@ -125,7 +109,7 @@ namespace Kickback.Tests.Jobs
             FVRFireArmMagazine mag = InLeftHand<FVRFireArmMagazine>("Mag", new Vector3(0f, -0.07f, 0f), new Vector3(0.025f, 0.14f, 0.05f));
             mag.MagazineType = type;
             mag.RoundType = FireArmRoundType.a762_39_Soviet;
-            mag.RoundEjectionPos = Part(mag.transform, "Lips", Vector3.zero);
+            mag.RoundEjectionPos = Host.Child(mag.transform, "Lips", Vector3.zero);
             BoxCollider trigger = mag.RoundEjectionPos.gameObject.AddComponent<BoxCollider>();
             trigger.isTrigger = true;
             trigger.size = new Vector3(0.02f, 0.02f, 0.04f);
@@ -162,12 +146,12 @@ namespace Kickback.Tests.Jobs
         protected LeverActionFirearm Lever(out Winchester1873LoadingGate gate)
         {
             LeverActionFirearm gun = Gun<LeverActionFirearm>("Lever", FireArmRoundType.a45_LongColt);
-            gun.Chamber = Part(gun.transform, "Chamber", new Vector3(0f, 0f, 0.05f)).gameObject.AddComponent<FVRFireArmChamber>();
+            gun.Chamber = Host.Child(gun.transform, "Chamber", new Vector3(0f, 0f, 0.05f)).gameObject.AddComponent<FVRFireArmChamber>();
             gun.Chamber.RoundType = FireArmRoundType.a45_LongColt;
             gun.Magazine = Tube(gun, FireArmRoundType.a45_LongColt, new Vector3(0f, -0.025f, 0.1f));
             Port(gun, new Vector3(0.012f, -0.025f, 0.07f), new Vector3(0.01f, 0.015f, 0.03f));
-            gate = Part(gun.transform, "LoadingGate", Vector3.zero).gameObject.AddComponent<Winchester1873LoadingGate>();
-            gate.LoadingGateObject = Part(gate.transform, "Flap", new Vector3(0.014f, -0.025f, 0.07f));
+            gate = Host.Child(gun.transform, "LoadingGate", Vector3.zero).gameObject.AddComponent<Winchester1873LoadingGate>();
+            gate.LoadingGateObject = Host.Child(gate.transform, "Flap", new Vector3(0.014f, -0.025f, 0.07f));
             Mesh flap = new Mesh();
             flap.vertices = new[] { new Vector3(-0.002f, -0.007f, -0.015f), new Vector3(0.002f, 0.007f, 0.015f) };
             gate.LoadingGateObject.gameObject.AddComponent<MeshFilter>().sharedMesh = flap;
@@ -179,8 +163,8 @@ namespace Kickback.Tests.Jobs
         {
             BoltActionRifle gun = Gun<BoltActionRifle>("BoltRifle", FireArmRoundType.a762_54_Mosin);
             gun.ClipType = FireArmClipType.Stripper;
-            gun.ClipMountPos = Part(gun.transform, "ClipMount", new Vector3(0f, 0.04f, 0.08f));
-            gun.ClipEjectPos = Part(gun.transform, "ClipEject", new Vector3(0f, 0.1f, 0.08f));
+            gun.ClipMountPos = Host.Child(gun.transform, "ClipMount", new Vector3(0f, 0.04f, 0.08f));
+            gun.ClipEjectPos = Host.Child(gun.transform, "ClipEject", new Vector3(0f, 0.1f, 0.08f));
             return Take(gun);
         }
 
@@ -189,12 +173,12 @@ namespace Kickback.Tests.Jobs
         {
             Revolver gun = Gun<Revolver>("Revolver", FireArmRoundType.a357_Magnum);
             gun.isCylinderArmLocked = false;
-            Transform cyl = Part(gun.transform, "Cylinder", new Vector3(0.04f, 0.02f, 0.06f));
+            Transform cyl = Host.Child(gun.transform, "Cylinder", new Vector3(0.04f, 0.02f, 0.06f));
             gun.Cylinder = cyl.gameObject.AddComponent<RevolverCylinder>();
             gun.Chambers = new FVRFireArmChamber[6];
             for (int k = 0; k < 6; k++)
             {
-                gun.Chambers[k] = Part(cyl, "Chamber" + k, Around(k, 0.012f)).gameObject.AddComponent<FVRFireArmChamber>();
+                gun.Chambers[k] = Host.Child(cyl, "Chamber" + k, Around(k, 0.012f)).gameObject.AddComponent<FVRFireArmChamber>();
                 gun.Chambers[k].RoundType = FireArmRoundType.a357_Magnum;
             }
             return Take(gun);
@@ -213,7 +197,7 @@ namespace Kickback.Tests.Jobs
             Speedloader sl = InLeftHand<Speedloader>("Speedloader", new Vector3(0f, 0f, -0.01f), new Vector3(0.035f, 0.035f, 0.02f));
             for (int k = 0; k < 6; k++)
             {
-                SpeedloaderChamber c = Part(sl.transform, "Place" + k, Around(k, 0.012f)).gameObject.AddComponent<SpeedloaderChamber>();
+                SpeedloaderChamber c = Host.Child(sl.transform, "Place" + k, Around(k, 0.012f)).gameObject.AddComponent<SpeedloaderChamber>();
                 c.Type = FireArmRoundType.a357_Magnum;
                 c.IsLoaded = rounds[k] != null;
                 c.LoadedClass = rounds[k] ?? FireArmRoundClass.FMJ;
@@ -226,14 +210,14 @@ namespace Kickback.Tests.Jobs
         protected BreakActionWeapon BreakAction(out FVRFireArmChamber chamber)
         {
             BreakActionWeapon gun = Gun<BreakActionWeapon>("BreakAction", FireArmRoundType.a12g);
-            chamber = Part(gun.transform, "Chamber", new Vector3(0f, 0.02f, 0.1f)).gameObject.AddComponent<FVRFireArmChamber>();
+            chamber = Host.Child(gun.transform, "Chamber", new Vector3(0f, 0.02f, 0.1f)).gameObject.AddComponent<FVRFireArmChamber>();
             chamber.RoundType = FireArmRoundType.a12g;
             return Take(gun);
         }
 
         private static FVRFireArmMagazine Tube(FVRFireArm gun, FireArmRoundType type, Vector3 at)
         {
-            FVRFireArmMagazine tube = Part(gun.transform, "Tube", at).gameObject.AddComponent<FVRFireArmMagazine>();
+            FVRFireArmMagazine tube = Host.Child(gun.transform, "Tube", at).gameObject.AddComponent<FVRFireArmMagazine>();
             tube.MagazineType = FireArmMagazineType.mTube;
             tube.RoundType = type;
             tube.m_capacity = 5;
@@ -245,7 +229,7 @@ namespace Kickback.Tests.Jobs
 
         private static BoxCollider Port(FVRFireArm gun, Vector3 at, Vector3 size)
         {
-            Transform t = Part(gun.transform, "LoadingPort", at);
+            Transform t = Host.Child(gun.transform, "LoadingPort", at);
             BoxCollider box = t.gameObject.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = size;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using FistVR;
 using Kickback.Example;
 using UnityEngine;
@@ -239,8 +238,7 @@ namespace Kickback.Tests.Jobs
         [Fact]
         public void L8_RailOverlayDrawsTheHeldGunsRailsAndLabelAndLogsItOnce()
         {
-            Component overlay = (Component)typeof(Plugin).Assembly.GetType("Kickback.Reload.RailOverlay")
-                .GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Component overlay = PluginFixture.Instance("Kickback.Reload.RailOverlay");
             ClosedBoltWeapon gun = Rifle(false);
             Transform mount = gun.MagazineMountPos;
             PluginFixture.Button("Reload", "Rail overlay: OFF").Click();
@@ -307,7 +305,7 @@ namespace Kickback.Tests.Jobs
             }
             finally
             {
-                while (strength.Text != "Guide strength: Normal") strength.Click();
+                PluginFixture.Set("Reload", "Guide strength: Normal");
             }
         }
 

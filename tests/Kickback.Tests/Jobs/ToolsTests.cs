@@ -3,23 +3,17 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using FistVR;
 using Kickback.Example;
-using Sodalite.Api;
 using UnityEngine;
 using Xunit;
 
 namespace Kickback.Tests.Jobs
 {
-    /// <summary>What the tools tests share: the Recoil section's buttons, the data folder's files, a held pistol let go.</summary>
+    /// <summary>What the tools tests share: the data folder's files.</summary>
     internal static class ToolsScene
     {
-        /// <summary>The Recoil section's button whose label starts so, or null.</summary>
-        public static WristMenuButton Find(string label) =>
-            WristMenuAPI.Sections.First(s => s.Name.EndsWith("Recoil")).Buttons.FirstOrDefault(b => b.Text.StartsWith(label));
-
         /// <summary>The data rows (past the header) of the files matching the pattern, read while the plug-in still writes them.</summary>
         public static string[] Rows(string dir, string pattern) =>
             !Directory.Exists(dir) ? new string[0] : Directory.GetFiles(dir, pattern).SelectMany(f =>
@@ -27,13 +21,6 @@ namespace Kickback.Tests.Jobs
                 using (var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                     return r.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(1).ToArray();
             }).ToArray();
-
-        public static void Drop(FVRFireArm gun)
-        {
-            if (gun.m_hand != null) gun.EndInteraction(gun.m_hand);
-            UnityEngine.Object.Destroy(gun.gameObject);
-            Host.Frames(1);
-        }
     }
 
     /// <summary>R7: the readout panel and trail above the off hand show the last shot.</summary>
@@ -45,8 +32,7 @@ namespace Kickback.Tests.Jobs
         {
             // The panel is the plug-in's own object "Kickback Readout"; the engine stand-in has no
             // lookup by name, so it is reached through the class that made it.
-            GameObject panel = ((Component)typeof(Plugin).Assembly.GetType("Kickback.Readout")
-                .GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).gameObject;
+            GameObject panel = PluginFixture.Instance("Kickback.Readout").gameObject;
             Handgun gun = Host.Pistol(Host.RightHand);
             try
             {
@@ -71,8 +57,8 @@ namespace Kickback.Tests.Jobs
             finally
             {
                 Host.RightHand.OtherHand = Host.LeftHand;
-                ToolsScene.Find("Readout: ON")?.Click();
-                ToolsScene.Drop(gun);
+                RecoilScene.Set("Readout: OFF");
+                RecoilScene.Clear(gun);
             }
             Assert.False(panel.activeSelf);
         }
@@ -114,26 +100,24 @@ namespace Kickback.Tests.Jobs
                     for (int i = 1; i <= c.Length - 2; i++)
                     {
                         string to = c[2 + i % (c.Length - 2)];
-                        ToolsScene.Find(c[0] + ": " + c[1 + i]).Click();
-                        Assert.NotNull(ToolsScene.Find(c[0] + ": " + to));
+                        PluginFixture.Button("Recoil", c[0] + ": " + c[1 + i]).Click();
+                        Assert.NotNull(PluginFixture.Button("Recoil", c[0] + ": " + to));
                         AssertSaved(c[1], to);
                     }
 
-                ToolsScene.Find("Kick: 100%").Click();
-                ToolsScene.Find("Wobble: 100%").Click();
-                ToolsScene.Find("Head kick: OFF").Click();
-                ToolsScene.Find("Reset tuning to 100%").Click();
-                Assert.NotNull(ToolsScene.Find("Kick: 100%"));
-                Assert.NotNull(ToolsScene.Find("Wobble: 100%"));
-                Assert.NotNull(ToolsScene.Find("Head kick: 50%"));
+                PluginFixture.Button("Recoil", "Kick: 100%").Click();
+                PluginFixture.Button("Recoil", "Wobble: 100%").Click();
+                PluginFixture.Button("Recoil", "Head kick: OFF").Click();
+                PluginFixture.Button("Recoil", "Reset tuning to 100%").Click();
+                Assert.NotNull(PluginFixture.Button("Recoil", "Kick: 100%"));
+                Assert.NotNull(PluginFixture.Button("Recoil", "Wobble: 100%"));
+                Assert.NotNull(PluginFixture.Button("Recoil", "Head kick: 50%"));
                 AssertSaved("Kick", "100%");
                 AssertSaved("HeadKick", "50%");
             }
             finally
             {
-                foreach (string[] c in Cycles)
-                    for (int n = 0; n < 10 && ToolsScene.Find(c[0] + ": " + c[2]) == null; n++)
-                        ToolsScene.Find(c[0] + ": ").Click();
+                foreach (string[] c in Cycles) RecoilScene.Set(c[0] + ": " + c[2]);
             }
         }
 
@@ -165,8 +149,8 @@ namespace Kickback.Tests.Jobs
                 // Traced for 10 frames, then turned off inside the gun's 1.5 s trace window.
                 Host.Fire(gun);
                 Host.Frames(10);
-                ToolsScene.Find("Trace logging: ON").Click();
-                Assert.NotNull(ToolsScene.Find("Trace logging: OFF"));
+                PluginFixture.Button("Recoil", "Trace logging: ON").Click();
+                Assert.NotNull(PluginFixture.Button("Recoil", "Trace logging: OFF"));
                 Host.Frames(190);
                 Host.Chamber(gun);
                 Host.Fire(gun);
@@ -180,8 +164,8 @@ namespace Kickback.Tests.Jobs
             }
             finally
             {
-                ToolsScene.Find("Trace logging: OFF")?.Click();
-                ToolsScene.Drop(gun);
+                RecoilScene.Set("Trace logging: ON");
+                RecoilScene.Clear(gun);
             }
         }
     }
@@ -217,7 +201,7 @@ namespace Kickback.Tests.Jobs
             string file = null;
             try
             {
-                ToolsScene.Find("Dump ammo data").Click();
+                PluginFixture.Button("Recoil", "Dump ammo data").Click();
                 Host.Frames(5);
                 file = Directory.GetFiles(_data, "ammo_*.csv").Except(before).Single();
                 string[] rows = ToolsScene.Rows(_data, Path.GetFileName(file));
@@ -225,7 +209,7 @@ namespace Kickback.Tests.Jobs
                 Assert.StartsWith("a9_19_Parabellum,FMJ,9mm FMJ,Cartridge9mmFMJ,0,0.0075,350,0,1,0,459.4,", rows.Single(r => r.Contains(",FMJ,9mm")));
                 Assert.EndsWith("no ObjectID", rows.Single(r => r.Contains(",JHP,")));
                 Assert.EndsWith("no FVRFireArmRound", rows.Single(r => r.StartsWith("a45_ACP,FMJ,")));
-                Assert.NotNull(ToolsScene.Find("Ammo dumped (3)"));
+                Assert.NotNull(PluginFixture.Button("Recoil", "Ammo dumped (3)"));
             }
             finally
             {
