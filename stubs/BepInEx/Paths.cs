@@ -16,7 +16,7 @@ namespace BepInEx
         /// <summary>
         /// Where the settings files live: the root's config folder.
         /// </summary>
-        public static string ConfigPath { get; private set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
 
         /// <summary>
         /// Points the loader at a root folder; the config folder follows it. Plug-ins created
@@ -25,7 +25,6 @@ namespace BepInEx
         public static void SetRoot(string root)
         {
             BepInExRootPath = root;
-            ConfigPath = Path.Combine(root, "config");
         }
     }
 }

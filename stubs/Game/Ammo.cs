@@ -332,21 +332,6 @@ namespace FistVR
             TimeSinceRoundInserted += Time.fixedDeltaTime;
         }
 
-        /// <summary>Fixed on the mount, carried by the gun.</summary>
-        private void Seat(Transform mount)
-        {
-            if (RootRigidbody != null)
-            {
-                RootRigidbody.velocity = Vector3.zero;
-                RootRigidbody.angularVelocity = Vector3.zero;
-                RootRigidbody.isKinematic = true;
-            }
-            if (mount == null) return;
-            transform.SetParent(mount, false);
-            transform.localPosition = Vector3.zero;
-            transform.localRotation = Quaternion.identity;
-        }
-
         private void UpdateBulletDisplay()
         {
             for (int i = 0; i < DisplayBullets.Length; i++)
@@ -366,18 +351,10 @@ namespace FistVR
             ForceBreakInteraction();
             FireArm = fireArm;
             fireArm.Clip = this;
-            if (RootRigidbody != null)
-            {
-                RootRigidbody.velocity = Vector3.zero;
-                RootRigidbody.angularVelocity = Vector3.zero;
-                RootRigidbody.isKinematic = true;
-            }
-            if (fireArm.ClipMountPos == null) return;
-            transform.SetParent(fireArm.ClipMountPos, false);
-            transform.localPosition = Vector3.zero;
-            transform.localRotation = Quaternion.identity;
+            Seat(fireArm.ClipMountPos);
         }
 
+        /// <summary>The clip's own step, declared here for the plug-in to patch.</summary>
         protected override void FVRFixedUpdate()
         {
             base.FVRFixedUpdate();

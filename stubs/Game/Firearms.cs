@@ -340,11 +340,6 @@ namespace FistVR
             get { return m_round != null; }
         }
 
-        public bool IsSpent
-        {
-            get { return m_round != null && m_round.IsSpent; }
-        }
-
         public FVRFireArmRound GetRound()
         {
             return m_round;
@@ -362,7 +357,7 @@ namespace FistVR
         /// </summary>
         public void SetRound(FireArmRoundClass rclass, Vector3 pos, Quaternion rot)
         {
-            Hold(RoundType, rclass, AM.RoundPrefab(RoundType, rclass));
+            Autochamber(rclass);
         }
 
         /// <summary>Chambers a fresh round of this class, as the gun's own action does.</summary>

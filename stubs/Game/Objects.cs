@@ -133,6 +133,21 @@ namespace FistVR
             if (RootRigidbody != null) RootRigidbody.useGravity = true;
         }
 
+        /// <summary>Fixed on a gun's mount (when it has one), carried by the gun: the body is stilled and kinematic.</summary>
+        internal void Seat(Transform mount)
+        {
+            if (RootRigidbody != null)
+            {
+                RootRigidbody.velocity = Vector3.zero;
+                RootRigidbody.angularVelocity = Vector3.zero;
+                RootRigidbody.isKinematic = true;
+            }
+            if (mount == null) return;
+            transform.SetParent(mount, false);
+            transform.localPosition = Vector3.zero;
+            transform.localRotation = Quaternion.identity;
+        }
+
         /// <summary>Moves every collider (triggers too, if asked) onto the named layer.</summary>
         public void SetAllCollidersToLayer(bool triggersToo, string layerName)
         {

@@ -412,7 +412,6 @@ namespace FistVR
         public class VignetteProfile
         {
             public static readonly VignetteProfile None = new VignetteProfile();
-            public float Strength;
         }
 
         /// <summary>The headset's shaker: it keeps every shake it is given.</summary>

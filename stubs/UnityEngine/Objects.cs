@@ -339,12 +339,6 @@ namespace UnityEngine
             set => localRotation = m_Parent != null ? Quaternion.Inverse(m_Parent.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         /// <summary>The world scale, taken as the product of the local scales (exact without skew).</summary>
         public Vector3 lossyScale => m_Parent != null ? Vector3.Scale(m_Parent.lossyScale, m_LocalScale) : m_LocalScale;
 
@@ -375,26 +369,13 @@ namespace UnityEngine
     public class ScriptableObject : Object { }
 
     /// <summary>Handle of a running coroutine (MonoBehaviour.StartCoroutine).</summary>
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal IEnumerator Routine;
         internal MonoBehaviour Owner;
         internal bool Done;
+        /// <summary>The nested routine this one waits for; null while it waits for the next frame.</summary>
         internal Coroutine Waiting;
-        internal Wait Kind;
-        internal float Until;
         internal int NotBefore;
-    }
-
-    /// <summary>What a coroutine waits for before it runs on.</summary>
-    internal enum Wait { NextFrame, Seconds, Routine }
-
-    public class YieldInstruction { }
-
-    /// <summary>Resumes the coroutine once the given game time has passed.</summary>
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) { Seconds = seconds; }
     }
 }

@@ -244,7 +244,7 @@ namespace UnityEngine
         /// <summary>Steps every body on an active object, then sends the trigger messages.</summary>
         internal static void Step(float dt)
         {
-            foreach (Rigidbody rb in EngineHost.ActiveComponents<Rigidbody>())
+            foreach (Rigidbody rb in EngineHost.Components<Rigidbody>(true))
                 rb.Step(dt, gravity);
             Triggers();
         }
@@ -258,7 +258,7 @@ namespace UnityEngine
         /// </summary>
         static void Triggers()
         {
-            List<Collider> all = EngineHost.ActiveComponents<Collider>().FindAll(c => c.enabled);
+            List<Collider> all = EngineHost.Components<Collider>(true).FindAll(c => c.enabled);
             var now = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < all.Count; i++)
                 for (int j = i + 1; j < all.Count; j++)
@@ -279,7 +279,7 @@ namespace UnityEngine
         {
             // The engine's global setting hits triggers.
             bool hitTriggers = triggers != QueryTriggerInteraction.Ignore;
-            foreach (Collider c in EngineHost.ActiveComponents<Collider>())
+            foreach (Collider c in EngineHost.Components<Collider>(true))
             {
                 if (!c.enabled || (c.isTrigger && !hitTriggers)) continue;
                 if ((layerMask & (1 << c.gameObject.layer)) == 0) continue;

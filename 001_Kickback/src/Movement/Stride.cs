@@ -30,12 +30,6 @@ namespace Kickback.Movement
         /// </summary>
         private const double Jerk = 48d;
 
-        /// <summary>
-        /// Wished speeds up to a run take the load's Speed share; from a run to a sprint it
-        /// turns into the Sprint share (the pace figures are Gait's).
-        /// </summary>
-        private const float RunPace = 3.5f, SprintPace = 5.5f;
-
         private static FVRMovementManager _mm;
         // The given velocity on the ground plane, and the rate each part of it changes at.
         private static double _x, _z, _ax, _az;
@@ -86,7 +80,9 @@ namespace Kickback.Movement
             }
 
             var load = Carry.Effect;
-            var share = Mathf.Lerp((float)load.Speed, (float)load.Sprint, Mathf.InverseLerp(RunPace, SprintPace, WishSpeed));
+            // Wished speeds up to a run take the load's Speed share; from a run to a sprint it
+            // turns into the Sprint share.
+            var share = Mathf.Lerp((float)load.Speed, (float)load.Sprint, Mathf.InverseLerp((float)Gait.RunSpeed, (float)Gait.SprintSpeed, WishSpeed));
             var target = wish * share;
             if (MovementSettings.Inertia <= 0f)
             {

@@ -21,8 +21,9 @@ namespace Kickback.Core.Movement
         /// <summary>At or below this, creeping: no sosig hears it.</summary>
         const double CreepSpeed = 0.8;
         const double WalkSpeed = 1.5;
-        const double RunSpeed = 3.5;
-        const double SprintSpeed = 5.5;
+        /// <summary>The running and sprinting paces (m/s).</summary>
+        public const double RunSpeed = 3.5;
+        public const double SprintSpeed = 5.5;
         /// <summary>How far sosigs hear walking, running and sprinting.</summary>
         const double WalkRange = 6.0;
         const double RunRange = 14.0;
