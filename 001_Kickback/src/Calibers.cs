@@ -93,7 +93,7 @@ namespace Kickback
                 // Compares this round's energy with the cartridge's reference energy and scales
                 // the powder charge by it, clamped to 0.5–2. A stock round gives a ratio of 1, and
                 // one 20% faster gives 1.44.
-                double ratio = mass * refVel * refVel / (e.Bullet * e.GameVelocity * e.GameVelocity);
+                double ratio = mass * refVel * refVel / ((shotgun ? e.Bullet + ShotgunWad : e.Bullet) * e.GameVelocity * e.GameVelocity);
                 load.ChargeMass = e.Charge * System.Math.Max(0.5, System.Math.Min(2.0, ratio));
                 load.BoreDiameter = e.Bore;
                 // Round classes whose names start with PlusP get 10% more pressure.
