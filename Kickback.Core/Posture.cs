@@ -37,9 +37,9 @@ namespace Kickback.Core
             var h = hold.With(new Contact[0]);
             h.AngularStiffness = hold.AngularStiffness * Lerp(WristAtWorst, q);
             h.LinearStiffness = hold.LinearStiffness * Lerp(ArmAtWorst, q);
-            h.SlipTorque = hold.SlipTorque * Lerp(0.35, q);
+            h.SlipTorque = hold.SlipTorque * Lerp(GripAtWorst, q);
             // Yield thresholds scale with posture and with the gun's mass and reach.
-            double drift = Lerp(0.35, q) * GunDrift(hold, gun);
+            double drift = Lerp(YieldAtWorst, q) * GunDrift(hold, gun);
             var cs = new System.Collections.Generic.List<Contact>();
             foreach (var c in hold.Contacts)
             {
@@ -75,15 +75,13 @@ namespace Kickback.Core
                 if (c.PushOnly == PushOnly.None)
                     reach = System.Math.Min(reach, (gun.CenterOfMass - c.Point).Length);
             }
-            double massc = DriftReferenceMass;
-            double reachc = DriftReferenceReach;
             // Mass is floored at 0.3 kg. A 1 kg gun gives 3^0.3 ≈ 1.39, which the clamp brings
             // down to 1.3. At 3 kg the factor is 1.
-            double per = System.Math.Pow(massc / System.Math.Max(0.3, gun.Mass), 0.3);
+            double massFactor = System.Math.Pow(DriftReferenceMass / System.Math.Max(0.3, gun.Mass), 0.3);
             // There is no effect up to the reference reach. At twice it, 0.24 m, leverage is 1/1.5
             // ≈ 0.67.
-            double leverage = 1.0 / (1.0 + 0.5 * System.Math.Max(0, reach - reachc) / reachc);
-            return System.Math.Max(0.5, System.Math.Min(1.3, per * leverage));
+            double leverage = 1.0 / (1.0 + 0.5 * System.Math.Max(0, reach - DriftReferenceReach) / DriftReferenceReach);
+            return System.Math.Max(0.5, System.Math.Min(1.3, massFactor * leverage));
         }
     }
 }
