@@ -148,28 +148,28 @@ namespace Kickback.Core
             if (travel <= 0) throw new ArgumentException("barrel travel must be positive", "travel");
 
             double v = muzzleVelocity > 0 ? muzzleVelocity : l.MuzzleVelocity;
-            double psi = l.ChargeMass > 0 ? l.ChargeMass : Loading.EstimateCharge(l.BulletMass, v);
+            double charge = l.ChargeMass > 0 ? l.ChargeMass : Loading.EstimateCharge(l.BulletMass, v);
             double area = Math.PI / 4 * l.BoreDiameter * l.BoreDiameter;
 
             // The charge adds a third of its mass to the accelerated mass here, but half of it to
             // the recoiling momentum below.
-            double mEff = l.BulletMass + psi / 3.0;
+            double mEff = l.BulletMass + charge / 3.0;
             double exitU = DefaultExitU;
             if (l.MaxPressure > 0)
                 exitU = SolveExitU(PressureTargetFraction * l.MaxPressure, v, travel, mEff, area);
 
             // Time scale and peak for the given exit position.
-            double u0 = travel / v * G(exitU) / H(exitU);
+            double timeToPeak = travel / v * G(exitU) / H(exitU);
             // This is the model's peak pressure, from solving travel and exit velocity for the
             // time to peak. It is passed on as PeakPressure.
-            double impulseToPressure = v / (u0 * G(exitU)) * mEff / area;
-            double boreImpulse = (l.BulletMass + psi / 2.0) * v;
-            // The bore phase integrates to boreImpulse by exit: boreForceScale · u0 · G(exitU)
-            // equals (BulletMass + psi/2) · v.
-            double boreForceScale = impulseToPressure * area * (l.BulletMass + psi / 2.0) / mEff;
+            double peakPressure = v / (timeToPeak * G(exitU)) * mEff / area;
+            double boreImpulse = (l.BulletMass + charge / 2.0) * v;
+            // The bore phase integrates to boreImpulse by exit: boreForceScale · timeToPeak · G(exitU)
+            // equals (BulletMass + charge/2) · v.
+            double boreForceScale = peakPressure * area * (l.BulletMass + charge / 2.0) / mEff;
 
             // Gas impulse after bullet exit, from the charge momentum scaled by the gas factor.
-            double gasImpulse = psi * v * Math.Max(0.0, l.GasFactor - 0.5);
+            double gasImpulse = charge * v * Math.Max(0.0, l.GasFactor - 0.5);
 
             // Position and pressure at burnout.
             double uB = Math.Min(BurnoutU, exitU);
@@ -177,24 +177,24 @@ namespace Kickback.Core
             // ratio below is at least 1.
             double z = travel * H(uB) / H(exitU);
             // Model pressure at burnout, read off the bore curve at uB.
-            double tau = impulseToPressure * uB * Math.Exp(1.0 - uB);
+            double burnoutPressure = peakPressure * uB * Math.Exp(1.0 - uB);
 
             // Expand the burnout pressure isentropically to the volume at bullet exit.
-            double caseHt = l.EffectiveCaseVolume(psi);
-            double boreAreaExit = caseHt + area * travel;
-            double boreAreaBurnout = caseHt + area * z;
-            double areaRatio = boreAreaExit / boreAreaBurnout;
-            double shockExit = tau * Math.Pow(areaRatio, -GasGamma);
+            double caseVolume = l.EffectiveCaseVolume(charge);
+            double volumeAtExit = caseVolume + area * travel;
+            double volumeAtBurnout = caseVolume + area * z;
+            double volumeRatio = volumeAtExit / volumeAtBurnout;
+            double exitPressure = burnoutPressure * Math.Pow(volumeRatio, -GasGamma);
 
-            // The gas force starts at about GasGamma · shockExit · area. With no gas impulse the
+            // The gas force starts at about GasGamma · exitPressure · area. With no gas impulse the
             // small constant keeps the curve finite, and the tail then carries zero force.
             double gasTau = gasImpulse > 0
-                ? gasImpulse / (GasGamma * shockExit * area)
+                ? gasImpulse / (GasGamma * exitPressure * area)
                 : 1e-4;
 
-            return RecoilCurve.Create(impulseToPressure, u0, exitU,
+            return RecoilCurve.Create(peakPressure, timeToPeak, exitU,
                                       boreForceScale, boreImpulse, gasImpulse,
-                                      shockExit, gasTau);
+                                      exitPressure, gasTau);
         }
 
         /// <summary>
@@ -210,8 +210,8 @@ namespace Kickback.Core
             for (int i = 0; i < 60; i++)
             {
                 double mid = 0.5 * (lo + hi);
-                double u0 = travel / v * G(mid) / H(mid);
-                double peak = v / (u0 * G(mid)) * mEff / area;
+                double timeToPeak = travel / v * G(mid) / H(mid);
+                double peak = v / (timeToPeak * G(mid)) * mEff / area;
                 // This assumes the peak rises with the exit position, so a peak that is too low
                 // moves the lower bound up.
                 if (peak < targetPeak) lo = mid; else hi = mid;
