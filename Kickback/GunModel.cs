@@ -71,15 +71,15 @@ namespace Kickback
                 float raw = bore.y - palm.y;
                 // The palm height is clamped rather than used as is, so the grip stays 3 cm to 10
                 // or 14 cm below the bore however the hand sits.
-                float bestHeight = Mathf.Clamp(raw, MinBoreAbovePalm, handgun ? MaxBoreAbovePalmHandgun : MaxBoreAbovePalmLongGun);
+                float height = Mathf.Clamp(raw, MinBoreAbovePalm, handgun ? MaxBoreAbovePalmHandgun : MaxBoreAbovePalmLongGun);
                 // The grip takes the bore's x, so it never sits to the side of the bore. Only its
                 // height and fore-aft position come from the hand.
-                grip = new Vector3(bore.x, bore.y - bestHeight, palm.z);
+                grip = new Vector3(bore.x, bore.y - height, palm.z);
                 // Approximately separates a clamped height from an unclamped one, and only for the
                 // label.
-                heightSrc = Mathf.Approximately(raw, bestHeight)
+                heightSrc = Mathf.Approximately(raw, height)
                     ? "palm, bore " + (raw * 100f).ToString("0.0") + " cm above"
-                    : "palm clamped (" + (raw * 100f).ToString("0.0") + " -> " + (bestHeight * 100f).ToString("0.0") + " cm)";
+                    : "palm clamped (" + (raw * 100f).ToString("0.0") + " -> " + (height * 100f).ToString("0.0") + " cm)";
             }
             else
             {
@@ -141,23 +141,23 @@ namespace Kickback
         public static Mechanism BuildMechanism(FVRFireArm gun, GunSpec spec, Loading load, RecoilCurve curve)
         {
             Transform a = null, b = null;
-            string kind; double travel, massFraction, fallback;
+            string kind; double driveFraction, massFraction, fallbackStroke;
 
             // With BulletMass in kg and MuzzleVelocity in m/s, this is joules. For example, 8 g at
             // 360 m/s is about 518 J (blowback), and 4 g at 940 m/s is about 1767 J (gas).
             double energy = 0.5 * load.BulletMass * load.MuzzleVelocity * load.MuzzleVelocity;
             if (gun is FistVR.Handgun h)
             {
-                kind = "slide"; travel = 0.85; massFraction = 0.28; fallback = 0.03;
+                kind = "slide"; driveFraction = 0.85; massFraction = 0.28; fallbackStroke = 0.03;
                 if (h.Slide != null) { a = h.Slide.Point_Slide_Forward; b = h.Slide.Point_Slide_Rear; }
             }
             else if (gun is FistVR.OpenBoltReceiver || gun is FistVR.ClosedBoltWeapon)
             {
                 bool blowback = energy < BlowbackEnergyLimit;
                 kind = (gun is FistVR.OpenBoltReceiver ? "open bolt, " : "closed bolt, ") + (blowback ? "blowback" : "gas");
-                travel = blowback ? 0.90 : 0.30;
+                driveFraction = blowback ? 0.90 : 0.30;
                 massFraction = blowback ? 0.15 : 0.10;
-                fallback = 0.09;
+                fallbackStroke = 0.09;
                 if (gun is FistVR.OpenBoltReceiver o && o.Bolt != null) { a = o.Bolt.Point_Bolt_Forward; b = o.Bolt.Point_Bolt_Rear; }
                 if (gun is FistVR.ClosedBoltWeapon c && c.Bolt != null) { a = c.Bolt.Point_Bolt_Forward; b = c.Bolt.Point_Bolt_Rear; }
             }
@@ -165,9 +165,9 @@ namespace Kickback
 
             // A stroke outside 1.5–25 cm, or one missing an end point, falls back to 3 cm for a
             // slide and 9 cm for a bolt.
-            double range = a != null && b != null ? Vector3.Distance(a.position, b.position) : fallback;
-            if (range < 0.015 || range > 0.25) range = fallback;
-            return Mechanism.Sized(kind, massFraction * spec.Mass, range, travel,
+            double stroke = a != null && b != null ? Vector3.Distance(a.position, b.position) : fallbackStroke;
+            if (stroke < 0.015 || stroke > 0.25) stroke = fallbackStroke;
+            return Mechanism.Sized(kind, massFraction * spec.Mass, stroke, driveFraction,
                 spec.BoreOrigin.Y, curve.TotalImpulse, spec.Mass);
         }
 
@@ -188,21 +188,21 @@ namespace Kickback
                 // so a rotated part contributes its full rotated extent.
                 Matrix4x4 m = root.worldToLocalMatrix * t.localToWorldMatrix;
                 var c = local.center; var e = local.extents;
-                var oneSided = new Vector3[8];
+                var corners = new Vector3[8];
                 var lo = Vector3.one * float.MaxValue;
                 var hi = Vector3.one * float.MinValue;
                 for (int i = 0; i < 8; i++)
                 {
                     var corner = m.MultiplyPoint3x4(c + Vector3.Scale(e, new Vector3(
                         (i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-                    oneSided[i] = corner;
+                    corners[i] = corner;
                     lo = Vector3.Min(lo, corner); hi = Vector3.Max(hi, corner);
                 }
                 var size = hi - lo;
                 // The size limit is checked in the root frame, so a part lying along the barrel is
                 // measured against the 1.6 m length.
                 if (size.x > MaxPartSize.x || size.y > MaxPartSize.y || size.z > MaxPartSize.z) return;
-                foreach (var corner in oneSided)
+                foreach (var corner in corners)
                 {
                     // The first corner seeds the bounds, because encapsulating into a default
                     // Bounds would pull the origin in.
