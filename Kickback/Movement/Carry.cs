@@ -197,10 +197,10 @@ namespace Kickback.Movement
                 // cannot be built for keeps its size weight.
                 try
                 {
-                    var rig = GunModel.Build(firearm);
+                    var model = GunModel.Build(firearm);
                     // The largest of the three wins. For example, a Massive gun whose spec says 6
                     // kg weighs 10 kg.
-                    kg = Mathf.Max(rig.BoxMass, (float)rig.Spec.Mass, GunFloorKg(obj.Size));
+                    kg = Mathf.Max(model.BoxMass, (float)model.Spec.Mass, GunFloorKg(obj.Size));
                 }
                 catch (Exception)
                 {

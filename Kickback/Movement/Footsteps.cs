@@ -266,10 +266,10 @@ namespace Kickback.Movement
             var vel = mm.GetFilteredVel();
             vel.y = 0f;
             var moving = vel.magnitude > StickSpeed || _speed > RealWalkSpeed;
-            var floored = moving ? _speed : 0f;
+            var walkSpeed = moving ? _speed : 0f;
 
             // Not moving feeds no stride, so swaying in place does not walk.
-            var step = Walk.Advance(moving ? stride : 0f, floored, grounded, dt);
+            var step = Walk.Advance(moving ? stride : 0f, walkSpeed, grounded, dt);
             if (step == Gait.Step.None)
             {
                 return;
@@ -277,7 +277,7 @@ namespace Kickback.Movement
 
             // A Run step is a settle at the quietest gait volume times 0.6, and makes no noise for
             // sosigs.
-            var volume = (float)Gait.Volume(step == Gait.Step.Run ? 0f : floored);
+            var volume = (float)Gait.Volume(step == Gait.Step.Run ? 0f : walkSpeed);
             if (step == Gait.Step.Run)
             {
                 volume *= SettleVolume;
@@ -312,8 +312,8 @@ namespace Kickback.Movement
             if (step != Gait.Step.Run)
             {
                 Heard(
-                    (float)Gait.HearingLoudness(floored) * hearing,
-                    (float)Gait.HearingRange(floored) * hearing,
+                    (float)Gait.HearingLoudness(walkSpeed) * hearing,
+                    (float)Gait.HearingRange(walkSpeed) * hearing,
                     pos);
             }
         }
@@ -330,7 +330,7 @@ namespace Kickback.Movement
         /// </summary>
         private static void Land(FVRPlayerBody body, FVRMovementManager mm, float fallSpeed)
         {
-            const float soft = 1.5f, hard = 7f;
+            const float soft = LandMinFall, hard = 7f;
             // Falls from 1.5 to 7 m/s map to 0 to 1. At 4.25 m/s the land clip plays at 0.725.
             var severity = Mathf.InverseLerp(soft, hard, fallSpeed);
 

@@ -35,9 +35,7 @@ namespace Kickback.Movement
         // Target  = Base + Crouch   <- what you asked for this frame
         // Current = where the rig is right now
 
-        private static float _target => _base + _crouch;
-
-        public static float Target => _target;
+        public static float Target => _base + _crouch;
 
         public static float Current => _current;
 
@@ -88,7 +86,7 @@ namespace Kickback.Movement
             if (_node == null)
             {
                 // Nothing asked for: leave the rig exactly as vanilla has it.
-                if (Mathf.Abs(_target) < 0.0001f)
+                if (Mathf.Abs(Target) < 0.0001f)
                 {
                     _arrive = false;
                     return;
@@ -111,7 +109,7 @@ namespace Kickback.Movement
 
             // Work on copies, so a refused step leaves both height and speed untouched.
             double value = _current, speed = _speed;
-            Kickback.Core.Movement.Glide.Step(ref value, ref speed, _target, EaseAccel, dt);
+            Kickback.Core.Movement.Glide.Step(ref value, ref speed, Target, EaseAccel, dt);
             float ask = (float)value;
 
             // Only a RISE needs room above the head - a drop brings the head down.
@@ -135,7 +133,7 @@ namespace Kickback.Movement
             _node.localPosition = new Vector3(0f, _current, 0f);
 
             // Back to vanilla once there is nothing to do.
-            if (Mathf.Abs(_target) < 0.0001f && Mathf.Abs(_current) < 0.0001f && MovementSettings.CrouchMode == 0)
+            if (Mathf.Abs(Target) < 0.0001f && Mathf.Abs(_current) < 0.0001f && MovementSettings.CrouchMode == 0)
                 Detach();
         }
 
