@@ -106,7 +106,6 @@ namespace Kickback
                         // Status is updated only every tenth row.
                         if (done % 10 == 0) status("Dumping ammo " + done + "/" + total);
                     }
-                    display = null;
                 }
 
                 w.Close();

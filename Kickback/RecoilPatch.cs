@@ -21,11 +21,9 @@ namespace Kickback
         /// </summary>
         private static bool Prefix(FVRFireArm __instance, out ShotState __state)
         {
-            ShotState state = new ShotState();
             // The snapshot is read only when tracing. Otherwise Before stays zero and is never
             // used.
-            state.Before = Plugin.TraceEnabled ? RecoilState.Read(__instance) : default(RecoilState);
-            __state = state;
+            __state = new ShotState { Before = Plugin.TraceEnabled ? RecoilState.Read(__instance) : default(RecoilState) };
 
             try
             {
