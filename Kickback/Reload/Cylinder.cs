@@ -48,7 +48,7 @@ namespace Kickback.Reload
         /// Only as many chambers as both sides have are paired, so an 8-chamber loader on a 6-shot
         /// revolver uses 6.
         /// </summary>
-        private int N(Speedloader sl)
+        private int PairedChambers(Speedloader sl)
         {
             return Math.Min(sl.Chambers.Count, Revolver.Chambers.Length);
         }
@@ -59,7 +59,7 @@ namespace Kickback.Reload
             Speedloader sl = (Speedloader)obj;
             // n is at least 1 only because Accepts needs a loader chamber and a revolver chamber
             // with room; the averages below divide by it.
-            int n = N(sl);
+            int n = PairedChambers(sl);
 
             Vector3 axis = Cyl.transform.forward;
             Transform t = sl.transform;

@@ -17,13 +17,13 @@ namespace Kickback.Reload
         // One object's progress toward its seat.
         private class Guide
         {
-            public Receiver R;
+            public Receiver Receiver;
             public RailFunnel Funnel;   // the rail, built once from the receiver and the object's kind
             public int Choice = -1;  // the seat chosen up front
             public Phase Phase;      // between Guiding and Sliding
             public bool AutoSlide;   // the other hand is on the path: slide in without further guidance
-            public double W;         // weight on the radial funnel
-            public double D;         // eased seat-space depth
+            public double Weight;    // weight on the radial funnel
+            public double Depth;     // eased seat-space depth
             public bool Entered;     // past the funnel's mouth
             public Vector3 LastFreePos;   // free (unguided) tip last frame
             public bool HasLast;
@@ -67,7 +67,7 @@ namespace Kickback.Reload
         // Steps a seated object stays pinned to the receiver.
         private const int PinSteps = 4;
 
-        private struct Vec3Pair
+        private struct LocalPose
         {
             public Vec3 Pos;
             public Quat Rot;
@@ -101,7 +101,7 @@ namespace Kickback.Reload
         /// follow their own.</summary>
         private static bool Enabled(FistVR.FVRPhysicalObject obj)
         {
-            return (object)obj is FistVR.FVRFireArmMagazine ? ReloadSettings.GuidedMags
+            return obj is FistVR.FVRFireArmMagazine ? ReloadSettings.GuidedMags
                                                             : ReloadSettings.GuidedClipsAndLoaders;
         }
 
@@ -132,7 +132,7 @@ namespace Kickback.Reload
             if (g != null && g.Phase == Phase.Sliding) {
                 // This path never checks IsHeld or the gun in the other hand, so a slide that has
                 // started finishes even if the hand lets go.
-                if (!Enabled(obj) || obj.QuickbeltSlot != null || obj.RootRigidbody == null || !g.R.Accepts(obj)) {
+                if (!Enabled(obj) || obj.QuickbeltSlot != null || obj.RootRigidbody == null || !g.Receiver.Accepts(obj)) {
                     Release(obj);
                     return;
                 }
@@ -142,7 +142,7 @@ namespace Kickback.Reload
 
             // Held over a magazine well's detent: the hand's tilt decides when it goes on.
             if (g != null && g.Hooked) {
-                if (!Enabled(obj) || obj.QuickbeltSlot != null || obj.RootRigidbody == null || !g.R.Accepts(obj)) {
+                if (!Enabled(obj) || obj.QuickbeltSlot != null || obj.RootRigidbody == null || !g.Receiver.Accepts(obj)) {
                     Release(obj);
                     return;
                 }
@@ -161,7 +161,7 @@ namespace Kickback.Reload
             if (g != null) {
                 // An existing guide is dropped when the gun found in the other hand is no longer
                 // the receiver's gun. A new receiver may then be picked below in the same step.
-                if (gun != g.R.Gun || !g.R.Accepts(obj)) {  // dropped/swapped, or fitted by hand
+                if (gun != g.Receiver.Gun || !g.Receiver.Accepts(obj)) {  // dropped/swapped, or fitted by hand
                     Release(obj);
                     g = null;
                 }
@@ -176,14 +176,14 @@ namespace Kickback.Reload
             Vector3 seatPos;
             Quaternion seatRot;
             Quaternion frame;
-            Vec3Pair local;
+            LocalPose local;
 
             // Pick the receiver whose funnel captures the object and whose rail
             // it is nearest to.
             if (g == null) {
-                Receiver seat = null;
+                Receiver receiver = null;
                 Kickback.Core.Reload.RailFunnel chosen = null;
-                int pickups = -1;
+                int choice = -1;
                 double nearest = double.MaxValue;
                 foreach (Receiver r in Receiver.Of(gun)) {
                     if (!r.Accepts(obj)) {
@@ -197,37 +197,37 @@ namespace Kickback.Reload
                         continue;
                     }
                     Kickback.Core.Reload.RailFunnel f = FunnelFor(r, obj, p, fr, off);
-                    Vec3Pair l = Local(freePos, freeRot, p, fr, off);
+                    LocalPose l = Local(freePos, freeRot, p, fr, off);
                     if (!f.Captures(l.Pos, l.Rot)) {
                         continue;
                     }
-                    double dv = f.OffRail(l.Pos);
+                    double offRail = f.OffRail(l.Pos);
                     // The comparison is strict, so on a tie the receiver listed first keeps the
                     // object.
-                    if (dv < nearest) {
-                        nearest = dv;
-                        seat = r;
+                    if (offRail < nearest) {
+                        nearest = offRail;
+                        receiver = r;
                         chosen = f;
-                        pickups = n;
+                        choice = n;
                     }
                 }
-                if (seat == null) {
+                if (receiver == null) {
                     return;  // nothing captures it: the game's own triggers take it
                 }
-                g = new Guide { R = seat, Funnel = chosen, Choice = pickups };
+                g = new Guide { Receiver = receiver, Funnel = chosen, Choice = choice };
                 // The winner's pose values were local to the loop, so the pose is taken again
                 // here, reusing its seat choice.
-                seat.Pose(obj, freeRot, ref g.Choice, out seatPos, out seatRot, out frame);
+                receiver.Pose(obj, freeRot, ref g.Choice, out seatPos, out seatRot, out frame);
                 local = Local(freePos, freeRot, seatPos, seatRot, frame);
                 // The eased depth starts at the object's actual depth, so the first driven step
                 // has no jump. Depths past the seat are clamped to zero.
-                g.D = Math.Max(0.0, g.Funnel.Depth(local.Pos));
+                g.Depth = Math.Max(0.0, g.Funnel.Depth(local.Pos));
                 // This is decided once, at capture, and never rechecked while guiding.
                 g.AutoSlide = HandOnPath(obj.m_hand.OtherHand, seatPos, frame, g.Funnel);
                 Guides[obj] = g;
                 ReloadUtil.Pulse(obj.m_hand, 0.012f, 180f, 0.18f);
             } else {
-                g.R.Pose(obj, freeRot, ref g.Choice, out seatPos, out seatRot, out frame);
+                g.Receiver.Pose(obj, freeRot, ref g.Choice, out seatPos, out seatRot, out frame);
                 local = Local(freePos, freeRot, seatPos, seatRot, frame);
             }
             Kickback.Core.Reload.RailFunnel funnel = g.Funnel;
@@ -268,18 +268,18 @@ namespace Kickback.Reload
             // Before a spherical funnel is entered, the target depth is held at the mouth or
             // beyond, so the eased depth cannot sink inside early.
             double targetDepth = g.Entered || !funnel.Spherical ? depth : Math.Max(depth, funnel.Mouth);
-            g.W = RailFunnel.EaseWeight(g.W, target, dt);
-            g.D = RailFunnel.EaseDepth(g.D, targetDepth, dt);
+            g.Weight = RailFunnel.EaseWeight(g.Weight, target, dt);
+            g.Depth = RailFunnel.EaseDepth(g.Depth, targetDepth, dt);
 
             // The seating test uses the eased depth, not the raw one, so a fast push still eases
             // the last few millimetres.
-            if (g.Entered && g.D <= SeatDepth) {
+            if (g.Entered && g.Depth <= SeatDepth) {
                 // The hands are recorded now, because Rock and Seat may run after the hand has let
                 // go.
                 g.ObjHand = obj.m_hand;
                 g.GunHand = obj.m_hand.OtherHand;
                 // A magazine well with a detent holds it there first.
-                if (g.R is MagWell well && well.RocksNow) {
+                if (g.Receiver is MagWell well && well.RocksNow) {
                     Hook(obj, g);
                     return;
                 }
@@ -288,16 +288,16 @@ namespace Kickback.Reload
             }
 
             // One haptic tick per TickEvery of advance inside the mouth.
-            if (g.D < funnel.Mouth && g.D < g.LastTickDepth - TickEvery) {
-                g.LastTickDepth = g.D;
+            if (g.Depth < funnel.Mouth && g.Depth < g.LastTickDepth - TickEvery) {
+                g.LastTickDepth = g.Depth;
                 ReloadUtil.Pulse(obj.m_hand, 0.006f, 260f, 0.12f);
-            } else if (g.D > g.LastTickDepth + TickEvery) {
-                g.LastTickDepth = g.D;
+            } else if (g.Depth > g.LastTickDepth + TickEvery) {
+                g.LastTickDepth = g.Depth;
             }
 
             Vec3 radial = default(Vec3);
             Quat tilt = default(Quat);
-            RailFunnel.Blend(local.Pos, local.Rot, g.W, g.D, ref radial, ref tilt);
+            RailFunnel.Blend(local.Pos, local.Rot, g.Weight, g.Depth, ref radial, ref tilt);
 
             NoCollide(obj);
             // radial is in the seat frame, so it is turned by frame before being added to the seat
@@ -307,9 +307,9 @@ namespace Kickback.Reload
 
         /// <summary>The free pose in the funnel's own frame: position relative to
         /// the seat in the seat frame, rotation relative to the seat's rotation.</summary>
-        private static Vec3Pair Local(Vector3 freePos, Quaternion freeRot, Vector3 seatPos, Quaternion seatRot, Quaternion frame)
+        private static LocalPose Local(Vector3 freePos, Quaternion freeRot, Vector3 seatPos, Quaternion seatRot, Quaternion frame)
         {
-            return new Vec3Pair
+            return new LocalPose
             {
                 Pos = ReloadUtil.ToCore(Quaternion.Inverse(frame) * (freePos - seatPos)),
                 Rot = ReloadUtil.ToCore(Quaternion.Inverse(seatRot) * freeRot)
@@ -388,7 +388,7 @@ namespace Kickback.Reload
 
         /// <summary>Starts the timed slide over the last of the travel into the
         /// fitting.</summary>
-        private static void StartSlide(FistVR.FVRPhysicalObject mag, Guide g, Vec3Pair local, double inward, float dt)
+        private static void StartSlide(FistVR.FVRPhysicalObject mag, Guide g, LocalPose local, double inward, float dt)
         {
             g.Phase = Phase.Sliding;
             // The slide starts from the raw depth, not the eased one.
@@ -399,7 +399,7 @@ namespace Kickback.Reload
             Quat tilt = default(Quat);
             // The weight is eased one more step toward full pull, at depth zero. Only the offset
             // across the axis is kept; SlideDepth supplies the travel along it.
-            RailFunnel.Blend(local.Pos, local.Rot, RailFunnel.EaseWeight(g.W, 1.0, dt), 0.0, ref radial, ref tilt);
+            RailFunnel.Blend(local.Pos, local.Rot, RailFunnel.EaseWeight(g.Weight, 1.0, dt), 0.0, ref radial, ref tilt);
             g.SlideOffset = new Vector3((float)radial.X, 0f, (float)radial.Z);
             g.SlideTilt = ReloadUtil.ToUnity(tilt);
             g.ObjHand = mag.m_hand;
@@ -417,7 +417,7 @@ namespace Kickback.Reload
             // step.
             double u = g.SlideElapsed / g.SlideTime;
             if (u >= 1.0) {
-                if (g.R is MagWell well && well.RocksNow) {
+                if (g.Receiver is MagWell well && well.RocksNow) {
                     Hook(mag, g);
                     return;
                 }
@@ -426,7 +426,7 @@ namespace Kickback.Reload
             }
             // Posed from the object's current rotation, so the hand's rotation no longer sways the
             // seat during the slide.
-            if (!g.R.Pose(mag, mag.transform.rotation, ref g.Choice, out var p, out var r, out var q)) {
+            if (!g.Receiver.Pose(mag, mag.transform.rotation, ref g.Choice, out var p, out var r, out var q)) {
                 Release(mag);
                 return;
             }
@@ -456,7 +456,7 @@ namespace Kickback.Reload
         /// LatchAt. False when the hold is gone and guiding carries on.</summary>
         private static bool Rock(FistVR.FVRPhysicalObject mag, Guide g)
         {
-            MagWell w = (MagWell)g.R;
+            MagWell w = (MagWell)g.Receiver;
             FistVR.FVRFireArmMagazine m = (FistVR.FVRFireArmMagazine)mag;
             float dt = Time.fixedDeltaTime;
 
@@ -507,11 +507,11 @@ namespace Kickback.Reload
             // guide during Load and after it.
             Guides.Remove(mag);
 
-            FistVR.FVRViveHand gunHand = mag.m_hand != null ? mag.m_hand : g.ObjHand;
+            FistVR.FVRViveHand objHand = mag.m_hand != null ? mag.m_hand : g.ObjHand;
 
-            g.R.FinalPose(mag, ref g.Choice, out var p, out var r);
-            bool kept = g.R.StaysInHand(mag);
-            float remainder = g.R.Thump(mag);
+            g.Receiver.FinalPose(mag, ref g.Choice, out var p, out var r);
+            bool kept = g.Receiver.StaysInHand(mag);
+            float remainder = g.Receiver.Thump(mag);
             // An object not kept in hand is stopped and made kinematic before it is moved, so no
             // leftover velocity carries it off the seat.
             if (!kept) {
@@ -523,20 +523,20 @@ namespace Kickback.Reload
             mag.transform.rotation = r;
 
             // The object is placed at its final pose before Load.
-            g.R.Load(mag, g.Choice);
+            g.Receiver.Load(mag, g.Choice);
 
             // A receiver with a pin holds the object there for a few steps; one
             // that stays in hand settles as a ghost against the receiver.
             if (mag != null) {
-                Transform anchor = g.R.PinTo(mag);
+                Transform anchor = g.Receiver.PinTo(mag);
                 if (anchor != null) {
                     Pinned[mag] = new KeyValuePair<Transform, int>(anchor, PinSteps);
                 } else if (kept) {
-                    Transform root = g.R.Anchor;
+                    Transform root = g.Receiver.Anchor;
                     Ghosts[mag] = new Ghost {
                         From = p,
                         Since = Time.time,
-                        Wall = root != null ? g.R : null,
+                        Wall = root != null ? g.Receiver : null,
                         SeatLocal = root != null ? root.InverseTransformPoint(p) : Vector3.zero
                     };
                 }
@@ -544,7 +544,7 @@ namespace Kickback.Reload
 
             // Thump's remainder scales both seat pulses; the hand recorded as the gun hand gets
             // 0.8 of it.
-            ReloadUtil.Pulse(gunHand, 0.030f, 90f, remainder);
+            ReloadUtil.Pulse(objHand, 0.030f, 90f, remainder);
             ReloadUtil.Pulse(g.GunHand, 0.030f, 90f, remainder * 0.8f);
         }
 

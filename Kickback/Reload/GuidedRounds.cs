@@ -41,10 +41,10 @@ namespace Kickback.Reload {
         }
 
         class Guide {
-            public Target T;
+            public Target Target;
             public RailFunnel Funnel;
-            public double W;
-            public double D;
+            public double Weight;
+            public double Depth;
             public bool Entered;
             public double Length;
             public StackStroke Stack;
@@ -75,9 +75,9 @@ namespace Kickback.Reload {
             // accepts it. Stacked rounds must first be 5 mm inside the mouth. A tube also needs
             // PortCooldown (0.1 s) since its last insert.
             if (g != null && g.Entered && !round.IsHeld && round.QuickbeltSlot == null
-                && Accepts(g.T, round)) {
-                bool handFed = g.Stack == null || g.D < g.Funnel.Mouth - 0.005;
-                bool tube = g.T.Tube == null || g.T.Tube.TimeSinceRoundInserted > PortCooldown;
+                && Accepts(g.Target, round)) {
+                bool handFed = g.Stack == null || g.Depth < g.Funnel.Mouth - 0.005;
+                bool tube = g.Target.Tube == null || g.Target.Tube.TimeSinceRoundInserted > PortCooldown;
                 if (handFed && tube) {
                     Seat(round, g, 0);
                     return;
@@ -88,7 +88,7 @@ namespace Kickback.Reload {
             // also released when the other hand's gun changes or the target stops accepting the
             // round.
             var gun = Eligible(round) ? ReloadUtil.GunInOtherHand(round.m_hand) : null;
-            if (g != null && (gun != g.T.Gun || !Accepts(g.T, round))) {
+            if (g != null && (gun != g.Target.Gun || !Accepts(g.Target, round))) {
                 Release(round);
                 g = null;
             }
@@ -114,26 +114,26 @@ namespace Kickback.Reload {
                     Rail(t, freeRot, length, out seat, out frame, out seatRot, out mouth, out style);
                     var f = RailFunnel.ShellPreset(ReloadSettings.Strength, mouth);
                     var here = ReloadUtil.ToCore(Quaternion.Inverse(frame) * (freePos - seat));
-                    var here2 = ReloadUtil.ToCore(Quaternion.Inverse(seatRot) * freeRot);
-                    if (!f.Captures(here, here2)) continue;
+                    var hereRot = ReloadUtil.ToCore(Quaternion.Inverse(seatRot) * freeRot);
+                    if (!f.Captures(here, hereRot)) continue;
                     double off = f.OffRail(here);
                     if (off >= best) continue;
                     best = off;
-                    g = new Guide { T = t, Funnel = f, Length = length, W = 0, D = Math.Max(0, f.Depth(here)) };
+                    g = new Guide { Target = t, Funnel = f, Length = length, Weight = 0, Depth = Math.Max(0, f.Depth(here)) };
                     bestStyle = style;
                 }
                 if (g == null) return;
-                LogStyle(g.T, bestStyle);
+                LogStyle(g.Target, bestStyle);
                 Guides[round] = g;
                 ClearHover(round);
-                ReloadUtil.Pulse(round.m_hand, FlapFrontInset, 200, 0.12f);
+                ReloadUtil.Pulse(round.m_hand, 0.01f, 200, 0.12f);
             }
 
             Vector3 seatPos;
             Quaternion frameRot, seatRot2;
             double mouthPos;
             string styleName;
-            Rail(g.T, freeRot, g.Length, out seatPos, out frameRot, out seatRot2, out mouthPos, out styleName);
+            Rail(g.Target, freeRot, g.Length, out seatPos, out frameRot, out seatRot2, out mouthPos, out styleName);
             Vector3 localPos = Quaternion.Inverse(frameRot) * (freePos - seatPos);
             Quaternion localRot = Quaternion.Inverse(seatRot2) * freeRot;
             var p = ReloadUtil.ToCore(localPos);
@@ -147,7 +147,7 @@ namespace Kickback.Reload {
 
             double depthNow = funnel.Depth(p);
             double departure = Math.Max(0, depthNow);
-            bool looseTube = g.T.Tube == null || g.T.Tube.TimeSinceRoundInserted > PortCooldown;
+            bool looseTube = g.Target.Tube == null || g.Target.Tube.TimeSinceRoundInserted > PortCooldown;
 
             if (g.Stack != null) {
                 if (g.Stack.Step(depthNow, funnel.Mouth, out departure)) ReloadUtil.Pulse(round.m_hand, 0.006f, 240, 0.12f);
@@ -159,7 +159,7 @@ namespace Kickback.Reload {
                 // Entry and exit use hysteresis. With Mouth 0.07, the round enters at a depth of
                 // 0.08 or less and leaves at more than 0.09.
                 if (!g.Entered) {
-                    if (departure <= funnel.Mouth + 0.010 && funnel.CanEnter(p, pr)) g.Entered = true;
+                    if (departure <= funnel.Mouth + EnterSlack && funnel.CanEnter(p, pr)) g.Entered = true;
                 } else if (departure > funnel.Mouth + ExitSlack) {
                     g.Entered = false;
                 }
@@ -169,19 +169,19 @@ namespace Kickback.Reload {
             }
             // Once the round has entered, the weight heads to 1. Stacked rounds ease at half the
             // rate.
-            g.W = RailFunnel.EaseWeight(g.W, g.Entered ? 1 : funnel.Weight(p), g.Stack != null ? dt * 0.5 : dt);
+            g.Weight = RailFunnel.EaseWeight(g.Weight, g.Entered ? 1 : funnel.Weight(p), g.Stack != null ? dt * 0.5 : dt);
             if (g.Stack != null) {
                 // The stacked round's depth changes at no more than 0.5 per second; at a 0.02 s
                 // step that is 0.01 per step.
-                double limit = 0.5 * dt;
-                g.D += Math.Max(-limit, Math.Min(limit, departure - g.D));
+                double limit = StackSlideSpeed * dt;
+                g.Depth += Math.Max(-limit, Math.Min(limit, departure - g.Depth));
             } else {
-                g.D = RailFunnel.EaseDepth(g.D, departure, dt);
+                g.Depth = RailFunnel.EaseDepth(g.Depth, departure, dt);
             }
 
             // The round seats within SeatDepth (4 mm) of the seat. The hand depth is passed on to
             // drive the next round's stroke.
-            if (g.Entered && looseTube && g.D <= SeatDepth) {
+            if (g.Entered && looseTube && g.Depth <= SeatDepth) {
                 Seat(round, g, depthNow);
                 return;
             }
@@ -189,17 +189,17 @@ namespace Kickback.Reload {
             // Gives a haptic tick for every 10 mm deeper inside the mouth. Backing out more than
             // 10 mm moves the reference back, so ticks repeat on the next push. LastTickDepth
             // starts at MaxValue, so the first step inside the mouth ticks.
-            if (g.D < funnel.Mouth && g.D < g.LastTickDepth - 0.01) {
-                g.LastTickDepth = g.D;
+            if (g.Depth < funnel.Mouth && g.Depth < g.LastTickDepth - TickEvery) {
+                g.LastTickDepth = g.Depth;
                 ReloadUtil.Pulse(round.m_hand, 0.006f, 320, 0.1f);
-            } else if (g.D > g.LastTickDepth + 0.01) {
-                g.LastTickDepth = g.D;
+            } else if (g.Depth > g.LastTickDepth + TickEvery) {
+                g.LastTickDepth = g.Depth;
             }
-            PushFlap(g.T, g);
+            PushFlap(g.Target, g);
 
             Vec3 outPos = default(Vec3);
             Quat outRot = default(Quat);
-            RailFunnel.Blend(p, pr, g.W, g.D, ref outPos, ref outRot);
+            RailFunnel.Blend(p, pr, g.Weight, g.Depth, ref outPos, ref outRot);
             NoCollide(round);
             ReloadUtil.Drive(round, seatPos + frameRot * ReloadUtil.ToUnity(outPos),
                 seatRot2 * ReloadUtil.ToUnity(outRot), dt);
@@ -330,7 +330,7 @@ namespace Kickback.Reload {
             if (away.magnitude < 0.005f) away = t.Gun.transform.right * 0.03f;
             // The mouth is the ejection offset plus 10 mm, clamped to 35–80 mm. A 30 mm offset
             // gives 0.04.
-            return new Line { Seat = c.position, Approach = -away.normalized, Nose = c.forward, Mouth = Mathf.Clamp(away.magnitude + FlapFrontInset, DropIn, 0.08f), Style = "chamber on the bolt, from the ejection side" };
+            return new Line { Seat = c.position, Approach = -away.normalized, Nose = c.forward, Mouth = Mathf.Clamp(away.magnitude + 0.01f, DropIn, 0.08f), Style = "chamber on the bolt, from the ejection side" };
         }
 
         static Line TubeLine(Target t, double length) {
@@ -486,7 +486,7 @@ namespace Kickback.Reload {
             double reach = g.Funnel.Mouth;
             // The flap is shut 5 mm outside the mouth and fully open 15 mm inside it. With Mouth
             // 0.07, that is shut at D 0.075 and open at D 0.055.
-            f.Target = Mathf.Clamp01((float)((reach + 0.005 - g.D) / ExitSlack));
+            f.Target = Mathf.Clamp01((float)((reach + 0.005 - g.Depth) / 0.02));
             f.Touched = Time.time;
         }
 
@@ -543,7 +543,7 @@ namespace Kickback.Reload {
                 break;
             }
             float extent = hi - lo;
-            return extent > FlapFrontInset && extent < 0.2f ? extent : 0.07;
+            return extent > 0.01f && extent < 0.2f ? extent : 0.07;
         }
 
         /// <summary>
@@ -556,14 +556,14 @@ namespace Kickback.Reload {
             var hand = round.m_hand;
             var other = hand != null ? hand.OtherHand : null;
             Guides.Remove(round);
-            if (g.T.Chamber != null) {
-                round.Chamber(g.T.Chamber, true);
+            if (g.Target.Chamber != null) {
+                round.Chamber(g.Target.Chamber, true);
                 if (round.ProxyRounds.Count > 0 && round.m_hand != null)
                     round.CycleToProxy(true, false);
             } else {
                 if (round.ProxyRounds.Count > 0 && round.m_hand != null)
                     round.CycleToProxy(true, false);
-                g.T.Tube.AddRound(round, true, true, true);
+                g.Target.Tube.AddRound(round, true, true, true);
             }
             round.ForceBreakInteraction();
             UnityEngine.Object.Destroy(round.gameObject);
@@ -587,12 +587,12 @@ namespace Kickback.Reload {
             ReloadUtil.FreePose(next, out pos, out rot);
             Target chosen = null;
             RailFunnel cf = null;
-            if (Accepts(last.T, next)) {
-                chosen = last.T;
+            if (Accepts(last.Target, next)) {
+                chosen = last.Target;
                 cf = last.Funnel;
             } else {
                 double best = double.MaxValue;
-                foreach (var t in TargetsOf(last.T.Gun, next)) {
+                foreach (var t in TargetsOf(last.Target.Gun, next)) {
                     Vector3 seat;
                     Quaternion frame, seatRot;
                     double mouth;
@@ -609,8 +609,8 @@ namespace Kickback.Reload {
                 }
             }
             if (chosen == null) return;
-            Guides[next] = new Guide { T = chosen, Funnel = cf, Length = length, W = 0,
-                D = cf.Mouth + StackArriveFrom, Entered = true, Stack = new StackStroke(handDepth) };
+            Guides[next] = new Guide { Target = chosen, Funnel = cf, Length = length, Weight = 0,
+                Depth = cf.Mouth + StackArriveFrom, Entered = true, Stack = new StackStroke(handDepth) };
             ClearHover(next);
             NoCollide(next);
         }

@@ -54,10 +54,10 @@ namespace Kickback.Reload
 
             // Distance to the whole paddle collider rather than the latch's
             // position.
-            Collider[] slab = latch.GetComponentsInChildren<Collider>();
+            Collider[] paddleColliders = latch.GetComponentsInChildren<Collider>();
             Vector3 at = latch.transform.position;
             float near = float.MaxValue;
-            foreach (Collider mine in slab)
+            foreach (Collider mine in paddleColliders)
             {
                 if (mine.isTrigger) continue;
                 foreach (Collider theirs in finger.GetComponentsInChildren<Collider>())

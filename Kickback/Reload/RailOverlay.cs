@@ -101,7 +101,7 @@ namespace Kickback.Reload
             bool tubeGun = gun.Magazine != null && gun.Magazine.IsIntegrated;
             Transform mount = gun.MagazineMountPos;
             float eject = float.NaN;
-            bool locking = false;
+            bool guiding = false;
 
             if (mount != null && !tubeGun)
             {
@@ -140,7 +140,7 @@ namespace Kickback.Reload
                         Tick(Color.white, seat - up * (float)f.Mouth, mount);
                         Tick(new Color(0.6f, 0.6f, 0.6f), seat - up * (float)(f.Mouth + f.Range), mount);
                     }
-                    locking = GuidedInsert.IsGuided(heldMag);
+                    guiding = GuidedInsert.IsGuided(heldMag);
                 }
             }
             // Belt box and secondary magazine mounts.
@@ -195,7 +195,7 @@ namespace Kickback.Reload
                 + (float.IsNaN(eject) ? "" : string.Format("\ngreen vs cyan {0:0}°", eject))
                 + (tubeGun ? string.Format("\ntube ports {0}", tubes.Count)
                            : string.Format("\nwell triggers {0}", wells.Count))
-                + (locking ? "\nGUIDING" : "");
+                + (guiding ? "\nGUIDING" : "");
             Label(gun.transform.position + Vector3.up * 0.18f, label);
 
             // This is called every frame, and Log itself keeps each gun and magazine pair to one
@@ -295,7 +295,7 @@ namespace Kickback.Reload
             try { File.AppendAllText(_logPath, sb.Append('\n').ToString()); }
             catch (IOException e) { Plugin.Log.LogWarning("rails.csv: " + e.Message); }
 
-            Plugin.Log.LogInfo("[R0] " + name + " (" + gun.GetType().Name + "): "
+            Plugin.Log.LogInfo("[Reload] " + name + " (" + gun.GetType().Name + "): "
                 + (tubeGun
                     ? string.Format("tube, {0} port trigger(s)", tubes.Count)
                     : string.Format("mount {0}, green vs cyan {1}, {2} well trigger(s)",
