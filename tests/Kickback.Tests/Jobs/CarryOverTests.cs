@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Kickback.Tests.Jobs
 {
-    /// <summary>R11: the old settings file and the old data folder are taken over at start.</summary>
+    /// <summary>The old settings file and the old data folder are taken over at start.</summary>
     [Collection("Plugin")]
     public class CarryOverTests
     {

@@ -10,7 +10,7 @@ using Size = FistVR.FVRPhysicalObject.FVRPhysicalObjectSize;
 
 namespace Kickback.Tests.Jobs
 {
-    /// <summary>M1: what the hands and the quickbelt hold is weighed; the Weight label shows it.</summary>
+    /// <summary>What the hands and the quickbelt hold is weighed; the Weight label shows it.</summary>
     [Collection("Plugin")]
     public class MovementCarryTests
     {
@@ -60,7 +60,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>M2: smooth locomotion eases in and out, and a heavy carry lowers the top speed.</summary>
+    /// <summary>Smooth locomotion eases in and out, and a heavy carry lowers the top speed.</summary>
     [Collection("Plugin")]
     public class MovementStrideTests
     {
@@ -119,7 +119,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>M3: the crouch control lowers the head; the game's head-height readers follow.</summary>
+    /// <summary>The crouch control lowers the head; the game's head-height readers follow.</summary>
     [Collection("Plugin")]
     public class MovementCrouchTests
     {
@@ -177,7 +177,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>M4: seated mode measures the seated eyes and raises the view to standing height.</summary>
+    /// <summary>Seated mode measures the seated eyes and raises the view to standing height.</summary>
     [Collection("Plugin")]
     public class MovementSeatedTests
     {
@@ -234,7 +234,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>M5: footsteps by surface, the landing, and what sosigs hear.</summary>
+    /// <summary>Footsteps by surface, the landing, and what sosigs hear.</summary>
     [Collection("Plugin")]
     public class MovementFootstepsTests
     {
@@ -296,7 +296,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>M6: with the dev tools on, the Move log button writes move_*.csv while it is on.</summary>
+    /// <summary>With the dev tools on, the Move log button writes move_*.csv while it is on.</summary>
     [Collection("Plugin")]
     public class MovementLogTests
     {
@@ -332,7 +332,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>M7: every button of the movement section steps its value, relabels, and is saved.</summary>
+    /// <summary>Every button of the movement section steps its value, relabels, and is saved.</summary>
     [Collection("Plugin")]
     public class MovementSettingsTests
     {

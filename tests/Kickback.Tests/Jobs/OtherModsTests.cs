@@ -85,7 +85,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R12: other plug-ins registered with the loader are reported and switch the matching settings off.</summary>
+    /// <summary>Other plug-ins registered with the loader are reported and switch the matching settings off.</summary>
     [Collection("Plugin")]
     public class OtherModsTests
     {

@@ -12,7 +12,7 @@ namespace Kickback.Tests.Jobs
     /// <summary>
     /// Starts the plug-in once for every job test, as the example does, on a loader folder that
     /// holds what a user had from before the rename: a settings file under the old id with the
-    /// dev tools on, and the old data folder (R11). The plug-in's log is kept for the tests.
+    /// dev tools on, and the old data folder. The plug-in's log is kept for the tests.
     /// </summary>
     public sealed class PluginFixture
     {

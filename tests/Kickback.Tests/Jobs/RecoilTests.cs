@@ -8,7 +8,7 @@ using static Kickback.Tests.Jobs.RecoilScene;
 
 namespace Kickback.Tests.Jobs
 {
-    /// <summary>R1: the physics takes a held pistol's shot in place of vanilla recoil; turned off, vanilla runs.</summary>
+    /// <summary>The physics takes a held pistol's shot in place of vanilla recoil; turned off, vanilla runs.</summary>
     [Collection("Plugin")]
     public class RecoilKickTests
     {
@@ -56,7 +56,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R2: the slide's rear stop and return to battery reach the hand as their own pulses.</summary>
+    /// <summary>The slide's rear stop and return to battery reach the hand as their own pulses.</summary>
     [Collection("Plugin")]
     public class RecoilMechanismTests
     {
@@ -89,7 +89,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R3: every support on the gun takes some of the same shot's kick.</summary>
+    /// <summary>Every support on the gun takes some of the same shot's kick.</summary>
     [Collection("Plugin")]
     public class RecoilHoldTests
     {
@@ -148,7 +148,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R4: an awkward hold kicks harder, and the posture button shows the last shot's score.</summary>
+    /// <summary>An awkward hold kicks harder, and the posture button shows the last shot's score.</summary>
     [Collection("Plugin")]
     public class RecoilPostureTests
     {
@@ -191,7 +191,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R5: a held gun has weight when the hand swings it, and lets go of the sim when dropped.</summary>
+    /// <summary>A held gun has weight when the hand swings it, and lets go of the sim when dropped.</summary>
     [Collection("Plugin")]
     public class RecoilHeftTests
     {
@@ -237,7 +237,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R6: the plug-in's haptics stand in for the game's buzz; a shouldered shot kicks the view.</summary>
+    /// <summary>The plug-in's haptics stand in for the game's buzz; a shouldered shot kicks the view.</summary>
     [Collection("Plugin")]
     public class RecoilFeelTests
     {

@@ -8,14 +8,14 @@ using Xunit;
 
 namespace Kickback.Tests.Jobs
 {
-    /// <summary>The reload jobs L1-L9, run through the plug-in on the stand-in game.</summary>
+    /// <summary>The reload jobs, run through the plug-in on the stand-in game.</summary>
     [Collection("Plugin")]
     public class ReloadTests : ReloadScene
     {
         public ReloadTests(PluginFixture p) : base(p) { }
 
         /// <summary>
-        /// L1: a magazine pushed up at the well from 14 cm below, 1.5 cm off its axis, 5 mm a frame:
+        /// A magazine pushed up at the well from 14 cm below, 1.5 cm off its axis, 5 mm a frame:
         /// how far it strayed from the hand before it was in the gun (one that follows the hand lags
         /// it by at most a frame's travel, as the hand moves at 90 Hz and the body at 50 Hz), and
         /// how far below the mount it was when it was taken.
@@ -43,7 +43,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L1_GuidedMagazineOfTheGunsTypeIsPulledOntoTheWellsRailAndLoaded()
+        public void GuidedMagazineOfTheGunsTypeIsPulledOntoTheWellsRailAndLoaded()
         {
             ClosedBoltWeapon gun = Rifle(false);
             FVRFireArmMagazine pistolMag = MagBelow(gun, FireArmMagazineType.mPistol);
@@ -76,7 +76,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L2_OnAPaddleGunTheMagazineHooksAtTheRockTiltAndSeatsAsTheHandRocksItBack()
+        public void OnAPaddleGunTheMagazineHooksAtTheRockTiltAndSeatsAsTheHandRocksItBack()
         {
             ClosedBoltWeapon gun = Rifle(true);
             Transform mount = gun.MagazineMountPos;
@@ -111,7 +111,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L3_StripperClipLaidOverTheClipGuideSeats()
+        public void StripperClipLaidOverTheClipGuideSeats()
         {
             BoltActionRifle gun = ClipRifle();
             Transform mount = gun.ClipMountPos;
@@ -126,7 +126,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L4_SpeedloaderOverTheOpenCylinderLoadsFromTheChamberItIsTurnedTo()
+        public void SpeedloaderOverTheOpenCylinderLoadsFromTheChamberItIsTurnedTo()
         {
             Revolver gun = OpenRevolver();
             Transform cyl = gun.Cylinder.transform;
@@ -144,7 +144,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L5_ShellsBehindTheLoadingPortGoIntoTheTubeAndThePalmedOneFollowsOn()
+        public void ShellsBehindTheLoadingPortGoIntoTheTubeAndThePalmedOneFollowsOn()
         {
             TubeFedShotgun gun = Shotgun(out BoxCollider port);
             Vector3 forward = gun.transform.forward;
@@ -166,7 +166,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L5_ALeverActionsLoadingGateOpensForTheRoundGoingIn()
+        public void ALeverActionsLoadingGateOpensForTheRoundGoingIn()
         {
             LeverActionFirearm gun = Lever(out Winchester1873LoadingGate gate);
             // In through the gate, on the right of the receiver, and on along the tube to the seat
@@ -189,7 +189,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L6_ARoundBehindAnOpenChamberIsChamberedAndAFullChamberTakesNone()
+        public void ARoundBehindAnOpenChamberIsChamberedAndAFullChamberTakesNone()
         {
             BreakActionWeapon gun = BreakAction(out FVRFireArmChamber chamber);
             Vector3 forward = gun.transform.forward;
@@ -209,7 +209,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L7_AnObjectSweptForwardAcrossThePaddleEjectsTheMagazineASlowOrRestingTouchDoesNot()
+        public void AnObjectSweptForwardAcrossThePaddleEjectsTheMagazineASlowOrRestingTouchDoesNot()
         {
             ClosedBoltWeapon gun = Rifle(true);
             Place(gun.MagazineMountPos.position, gun.MagazineMountPos.rotation);
@@ -236,7 +236,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L8_RailOverlayDrawsTheHeldGunsRailsAndLabelAndLogsItOnce()
+        public void RailOverlayDrawsTheHeldGunsRailsAndLabelAndLogsItOnce()
         {
             Component overlay = PluginFixture.Instance("Kickback.Reload.RailOverlay");
             ClosedBoltWeapon gun = Rifle(false);
@@ -264,7 +264,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L9_EachReloadButtonStepsItsValueAndSavesIt()
+        public void EachReloadButtonStepsItsValueAndSavesIt()
         {
             var toggles = new[]
             {
@@ -310,7 +310,7 @@ namespace Kickback.Tests.Jobs
         }
 
         [Fact]
-        public void L9_TurningGuidedMagsOffLetsGoOfTheMagazineItIsGuiding()
+        public void TurningGuidedMagsOffLetsGoOfTheMagazineItIsGuiding()
         {
             ClosedBoltWeapon gun = Rifle(false);
             // 1.5 cm off the well's axis: the guide pulls it onto the axis as it nears the mouth.

@@ -23,7 +23,7 @@ namespace Kickback.Tests.Jobs
             }).ToArray();
     }
 
-    /// <summary>R7: the readout panel and trail above the off hand show the last shot.</summary>
+    /// <summary>The readout panel and trail above the off hand show the last shot.</summary>
     [Collection("Plugin")]
     public class ToolsReadoutTests
     {
@@ -64,7 +64,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R8: every button of the Recoil section steps, relabels and saves; the reset.</summary>
+    /// <summary>Every button of the Recoil section steps, relabels and saves; the reset.</summary>
     [Collection("Plugin")]
     public class ToolsSettingsTests
     {
@@ -131,7 +131,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R9: with the dev tools on, shots are traced under the data folder; the button stops it.</summary>
+    /// <summary>With the dev tools on, shots are traced under the data folder; the button stops it.</summary>
     [Collection("Plugin")]
     public class ToolsTraceTests
     {
@@ -170,7 +170,7 @@ namespace Kickback.Tests.Jobs
         }
     }
 
-    /// <summary>R10: the ammo dump writes the game's ammo tables, on the button or 20 s after the first shot.</summary>
+    /// <summary>The ammo dump writes the game's ammo tables, on the button or 20 s after the first shot.</summary>
     [Collection("Plugin")]
     public class ToolsAmmoTests
     {
