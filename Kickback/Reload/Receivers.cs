@@ -122,7 +122,7 @@ internal abstract class Receiver
 
     private static List<Receiver> Build(FVRFireArm gun)
     {
-        List<Receiver> rx = new List<Receiver>();
+        List<Receiver> receivers = new List<Receiver>();
         Dictionary<string, MagWell> byWell = new Dictionary<string, MagWell>();
         // Inactive children are included (true), so wells on disabled parts are still found.
         foreach (FVRFireArmReloadTriggerWell w in gun.GetComponentsInChildren<FVRFireArmReloadTriggerWell>(true))
@@ -159,7 +159,7 @@ internal abstract class Receiver
                     WellKind = kind, Slot = slot, AF = af, BeltBox = w.IsBeltBox,
                     TypeOverride = w.UsesTypeOverride ? (FireArmMagazineType?)w.TypeOverride : null,
                 };
-                byWell[key] = well; rx.Add(well);
+                byWell[key] = well; receivers.Add(well);
             }
             // Every collider on the trigger well's object joins the pooled well, not just the
             // first.
@@ -170,7 +170,7 @@ internal abstract class Receiver
         bool rocks = PaddleFlick.HasPaddle(gun);
         // Only main, non-belt wells can rock; secondary, attachable and belt-box wells always go
         // straight in.
-        foreach (Receiver r in rx)
+        foreach (Receiver r in receivers)
             if (r is MagWell ak && ak.WellKind == MagWell.Kind.Main && !ak.BeltBox)
             {
                 ak.Rocks = rocks;
@@ -184,16 +184,16 @@ internal abstract class Receiver
             ClipGuide g = new ClipGuide { Gun = gun, Id = ReloadUtil.Id(gun) + "|clip" };
             foreach (FVRFireArmClipTriggerWell w in gun.GetComponentsInChildren<FVRFireArmClipTriggerWell>(true))
                 if (w.FireArm == gun) g.Triggers.AddRange(w.GetComponents<Collider>());
-            rx.Add(g);
+            receivers.Add(g);
         }
 
         if (gun is Revolver rev && rev.Cylinder != null)
         {
             // Filed under the gun, like the wells.
-            rx.Add(new Cylinder { Gun = gun, Id = ReloadUtil.Id(gun) + "|cylinder", Revolver = rev });
+            receivers.Add(new Cylinder { Gun = gun, Id = ReloadUtil.Id(gun) + "|cylinder", Revolver = rev });
         }
 
-        return rx;
+        return receivers;
     }
 }
 
